@@ -60,8 +60,8 @@ static class Program
             }
             if (opts.Root != null || opts.DryRun)
             {
-                var core = new Core.App(host, opts);
-                return core.RunHeadless(new HeadlessUi(s => Print(s), opts.Yes), s => Print(s));
+                var run = new Core.App(host, opts, null);
+                return run.RunHeadless(new HeadlessUi(s => Print(s), opts.Yes), s => Print(s));
             }
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
             Application.EnableVisualStyles();
@@ -93,7 +93,7 @@ static class Program
 
             Core.App core;
             // Invalid package data exits 5 with a message.
-            try { core = new Core.App(host, opts); }
+            try { core = new Core.App(host, opts, null); }
             catch (InvalidDataException e)
             {
                 MessageBox.Show(e.Message, "Galactic Racer VR + Motion", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -97,7 +97,7 @@ internal sealed class App
         // The separator is added after trimming so "C:\Games" does not match "C:\GamesOld", and a
         // root such as "C:\" does not end up with a doubled separator.
         bool Under(string? root) => root != null && path != null
-            && Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+            && Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         try { return Under(Paths.GameLinkData) || Under(f.GamePluginsDir) || Under(f.GameLinkDir); }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return true; }
     }

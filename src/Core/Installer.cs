@@ -809,14 +809,14 @@ internal sealed class Installer
         {
             if (root == null) return null;
             // The added backslash keeps a root like C:\Foo from matching C:\FooBar.
-            string prefix = Path.GetFullPath(root).TrimEnd('\\');
-            if (!full.StartsWith(prefix + "\\", StringComparison.OrdinalIgnoreCase)) return null;
+            string prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+            if (!full.StartsWith(prefix + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
             return Path.Combine(label, full.Substring(prefix.Length + 1));
         }
         return Under(paths.AppData, "APPDATA")
             ?? Under(paths.LocalAppData, "LOCALAPPDATA")
             ?? Under(gamePlugins, "GameLink-Gameplugins")
-            ?? full.Replace(":", "").TrimStart('\\');
+            ?? full.Replace(":", "").TrimStart(Path.DirectorySeparatorChar);
     }
 
     /// <summary>
@@ -989,7 +989,7 @@ internal sealed class Installer
         // Nothing is added to a snapshot that is inferred, was a link, or when the folder did not
         // exist. Targets outside the folder are ignored.
         if (snap == null || snap.Inferred || !snap.Existed || snap.WasLink) return;
-        string root = Path.GetFullPath(paths.Profile).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(paths.Profile).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!Path.GetFullPath(target).StartsWith(root, StringComparison.OrdinalIgnoreCase)) return;
 
         string rel = ProfileTree.Rel(paths.Profile, target, false);
@@ -1000,7 +1000,7 @@ internal sealed class Installer
         // itself is not.
         for (string? dir = Path.GetDirectoryName(Path.GetFullPath(target)); dir != null; dir = Path.GetDirectoryName(dir))
         {
-            string withSlash = dir.TrimEnd('\\') + "\\";
+            string withSlash = dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!withSlash.StartsWith(root, StringComparison.OrdinalIgnoreCase)
                 || withSlash.Equals(root, StringComparison.OrdinalIgnoreCase)) break;
             string dirRel = ProfileTree.Rel(paths.Profile, dir, true);

@@ -111,7 +111,7 @@ sealed class Paths
     {
         // Strips the prefix and switches to backslashes, so "uevr-profile/plugins/x52.cfg" becomes
         // Profile\plugins\x52.cfg.
-        string Sub(string prefix) => rel[prefix.Length..].Replace('/', '\\');
+        string Sub(string prefix) => rel[prefix.Length..].Replace('/', Path.DirectorySeparatorChar);
         if (IsOxrmcForm(rel) || rel.StartsWith("simhub/", StringComparison.Ordinal)) return null;
         if (rel.StartsWith("bridge/", StringComparison.Ordinal)) return Path.Combine(Bridge, Sub("bridge/"));
         if (rel.StartsWith("uevr-profile/", StringComparison.Ordinal)) return Path.Combine(Profile, Sub("uevr-profile/"));

@@ -22,7 +22,7 @@ internal static class ProfileTree
         while (dirs.Count > 0)
         {
             string d = dirs.Pop();
-            foreach (string f in host.ListFiles(d, "*", includeHidden: false)
+            foreach (string f in host.ListFiles(d, "*", recursive: false)
                                      .OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
                 yield return (f, false);
             // Folders are pushed in descending order so the stack pops them in ascending order.
@@ -41,15 +41,15 @@ internal static class ProfileTree
     }
 
     /// <summary>The path relative to the root, ending in a backslash for a folder.</summary>
-    public static string Rel(string root, string path, bool isDir)
+    public static string Rel(string root, string path, bool directory)
     {
         // The trailing backslash makes the match stop at a folder boundary. With root "C:\p", the
         // path "C:\p2\x" does not match and "C:\p\x" gives "x".
-        string rootN = Path.GetFullPath(root).TrimEnd('\\') + "\\";
-        string pathN = Path.GetFullPath(path).TrimEnd('\\');
+        string rootN = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string pathN = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
         string rel = pathN.StartsWith(rootN, StringComparison.OrdinalIgnoreCase)
             ? pathN.Substring(rootN.Length)
             : Path.GetFileName(pathN);
-        return isDir ? rel + "\\" : rel;
+        return directory ? rel + "\\" : rel;
     }
 }

@@ -109,7 +109,7 @@ internal sealed class SrsLink : IDisposable
         {
             // The bridge folder gets one trailing backslash, so a sibling folder whose name starts
             // the same is not counted as ours.
-            return Path.GetFullPath(image).StartsWith(Path.GetFullPath(paths.Bridge).TrimEnd('\\') + "\\",
+            return Path.GetFullPath(image).StartsWith(Path.GetFullPath(paths.Bridge).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
                                                       StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException)

@@ -163,14 +163,14 @@ internal sealed class Uninstaller
 			// The trailing backslash keeps "C:\A" from matching "C:\AB\f". Outside the three
 			// roots, "C:\Games\f.ini" is kept as "Games\f.ini" after its drive letter:
 			// "C\Games\f.ini".
-			string rootFull = Path.GetFullPath(root).TrimEnd('\\');
-			if (!full.StartsWith(rootFull + "\\", StringComparison.OrdinalIgnoreCase))
+			string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar);
+			if (!full.StartsWith(rootFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
 			{
 				return null;
 			}
 			return Path.Combine(label, full.Substring(rootFull.Length + 1));
 		}
-		return Under(paths.AppData, "APPDATA") ?? Under(paths.LocalAppData, "LOCALAPPDATA") ?? Under(gamePluginsDir, "GameLink-Gameplugins") ?? full.Replace(":", "").TrimStart('\\');
+		return Under(paths.AppData, "APPDATA") ?? Under(paths.LocalAppData, "LOCALAPPDATA") ?? Under(gamePluginsDir, "GameLink-Gameplugins") ?? full.Replace(":", "").TrimStart(Path.DirectorySeparatorChar);
 	}
 
 	/// <summary>
@@ -239,7 +239,7 @@ internal sealed class Uninstaller
 		{
 			log.Write("an earlier uninstall put everything back and was stopped while it removed this package's own folder; finishing that");
 			Completed = true;
-			return this.RemoveOwnFolder(st, "", keptAny: false, this.Tail(st));
+			return this.RemoveOwnFolder(st, "", keptAny: false, Tail(st));
 		}
 		// The snapshot is read before the backup folder exists, so a read failure here really
 		// leaves nothing changed.
@@ -541,7 +541,7 @@ internal sealed class Uninstaller
 			host.DeleteDirTree(paths.PluginCacheTemp);
 			// The parent is removed only if it is empty, and not when it is known to have existed
 			// before the install. Null (unknown) counts as not existing before.
-			if (st.TempVrgdExistedBefore != true)
+			if (st.TempEvrovoExistedBefore != true)
 			{
 				host.DeleteDirIfEmpty(Path.GetDirectoryName(paths.PluginCacheTemp));
 			}
@@ -558,7 +558,7 @@ internal sealed class Uninstaller
 				}
 				else
 				{
-					foreach (string item3 in host.ListFiles(st.UserConfigDir, "*", recurse: true))
+					foreach (string item3 in host.ListFiles(st.UserConfigDir, "*", recursive: true))
 					{
 						Stash(item3, gamePluginsDir, "UEVR settings for this package's copy");
 					}
@@ -852,7 +852,7 @@ internal sealed class Uninstaller
 			bool item3 = item.Item2;
 			string full = Path.GetFullPath(item2);
 			bool flag2;
-			if (!(item3 ? fixed_.Any((string k) => k.StartsWith(full.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) : fixed_.Any((string k) => k.Equals(full, StringComparison.OrdinalIgnoreCase))) && result2.HasValue)
+			if (!(item3 ? fixed_.Any((string k) => k.StartsWith(full.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) : fixed_.Any((string k) => k.Equals(full, StringComparison.OrdinalIgnoreCase))) && result2.HasValue)
 			{
 				DateTime? dateTime = host.Created(item2);
 				flag2 = dateTime < result2;
@@ -898,7 +898,7 @@ internal sealed class Uninstaller
 	{
 		// The trailing backslash stops a sibling like "C:\AB" counting as under "C:\A"; the root
 		// itself is not under itself.
-		return Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+		return Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 	}
 
 	private bool FoundByOlderRecord(State st, State.FileRecord r)

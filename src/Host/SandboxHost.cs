@@ -91,14 +91,14 @@ sealed class SandboxHost : HostBase, IHost
         if (full.StartsWith(@"\\", StringComparison.Ordinal)) throw new GuardViolation(path, root);
         // The trailing backslash keeps a sibling from passing: with root C:\sb, C:\sbx\f is
         // refused.
-        if (!full.Equals(root, StringComparison.OrdinalIgnoreCase) && !full.StartsWith(root + @"\", StringComparison.OrdinalIgnoreCase)) throw new GuardViolation(path, root);
+        if (!full.Equals(root, StringComparison.OrdinalIgnoreCase) && !full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new GuardViolation(path, root);
         // A path that passes through a reparse point may lead outside the sandbox.
         var acc = root;
         // Every segment below the root is checked, not only the last. The walk stops at the first
         // segment that does not exist, since nothing past it can be a link.
-        foreach (var seg in full[root.Length..].Split('\\', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var seg in full[root.Length..].Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries))
         {
-            acc += @"\" + seg;
+            acc += Path.DirectorySeparatorChar + seg;
             FileAttributes a;
             try { a = File.GetAttributes(acc); } catch (FileNotFoundException) { break; } catch (DirectoryNotFoundException) { break; }
             if ((a & FileAttributes.ReparsePoint) != 0) throw new GuardViolation(path + " (it passes through a link)", root);
@@ -571,8 +571,8 @@ sealed class SandboxHost : HostBase, IHost
             foreach (var extra in cfg["simulate"]?["otherVolume"] as JsonArray ?? new JsonArray())
                 if (extra is JsonValue ev && ev.TryGetValue<string>(out var e))
                 {
-                    var r = Resolve(e).TrimEnd('\\');
-                    if (full.StartsWith(r + "\\", StringComparison.OrdinalIgnoreCase)) return r;
+                    var r = Resolve(e).TrimEnd(Path.DirectorySeparatorChar);
+                    if (full.StartsWith(r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return r;
                 }
             // Paths under no listed entry all map to "", so they count as one volume. The first
             // matching entry wins, and only paths strictly below an entry match, not the entry

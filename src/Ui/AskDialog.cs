@@ -90,6 +90,7 @@ internal sealed class AskDialog : Form
         return true;
     }
 
+#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -98,6 +99,10 @@ internal sealed class AskDialog : Form
         // back under the user's pointer.
         if (sizeMoveLoop) keepInside = true; else KeepInside();
     }
+#else
+    /// <summary>Mono's WinForms has no DeviceDpi; Xvfb draws at 96 DPI.</summary>
+    new int DeviceDpi => 96;
+#endif
 
     protected override void OnResizeBegin(System.EventArgs e)
     {

@@ -152,6 +152,7 @@ internal sealed class MainForm : Form, IUi
     internal static Size ScaledBy(Size s, int dpiOld, int dpiNew) =>
         new((int)Math.Round(s.Width * (double)dpiNew / dpiOld), (int)Math.Round(s.Height * (double)dpiNew / dpiOld));
 
+#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -160,6 +161,10 @@ internal sealed class MainForm : Form, IUi
         KeepOnScreen();
         Refit(true);
     }
+#else
+    /// <summary>Mono's WinForms has no DeviceDpi; Xvfb draws at 96 DPI.</summary>
+    new int DeviceDpi => 96;
+#endif
 
     /// <summary>
     /// These are set only during the modal move/size loop, between OnResizeBegin and OnResizeEnd.
@@ -368,7 +373,11 @@ internal sealed class MainForm : Form, IUi
             if (r.Enabled || string.IsNullOrEmpty(r.Text)) return;
             // The method is static, so the tick is scaled with the control's own DeviceDpi rather
             // than S.
+#if !MONO
             int tick = (int)Math.Round(TickGlyph * (double)r.DeviceDpi / 96.0);
+#else
+            int tick = TickGlyph;
+#endif
             Rectangle rc = new(r.Padding.Left + tick, r.Padding.Top, r.ClientSize.Width - r.Padding.Left - tick - r.Padding.Right, r.ClientSize.Height - r.Padding.Vertical);
             if (rc.Width <= 0 || rc.Height <= 0) return;
             using (var brush = new SolidBrush(r.BackColor)) e.Graphics.FillRectangle(brush, rc);
@@ -981,7 +990,7 @@ internal sealed class MainForm : Form, IUi
     {
         if (IsDisposed || !IsHandleCreated) return whenClosed;
         // If the window is closed or closing, the caller gets whenClosed instead of an answer.
-        try { return Invoke(f); } catch (InvalidOperationException) { return whenClosed; }
+        try { return (T)Invoke(f); } catch (InvalidOperationException) { return whenClosed; }
     }
 
     // ---------------- IUi ----------------
@@ -1108,7 +1117,11 @@ internal sealed class MainForm : Form, IUi
             // The last column takes the remaining width, less the width of a vertical scroll bar,
             // so no horizontal bar appears. It is at least 120 px.
             list.Columns[2].Width = Math.Max(S(120), AvailableWidth(list) - list.Columns[0].Width - list.Columns[1].Width
+#if !MONO
                                                      - SystemInformation.GetVerticalScrollBarWidthForDpi(DeviceDpi) - S(4));
+#else
+                                                     - SystemInformation.VerticalScrollBarWidth - S(4));
+#endif
         });
         return list;
 

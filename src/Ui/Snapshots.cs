@@ -231,7 +231,7 @@ internal static class Snapshots
             target.PerformLayout();
         }
         // Taken before any move, for the moved-from part of the report.
-        var itsDpi = target.DeviceDpi;
+        var itsDpi = Dpi(target);
         var itsSize = target.Size;
         // The window is moved to the centre of the other monitor's working area and
         // laid out again there.
@@ -259,7 +259,7 @@ internal static class Snapshots
         var onScreen = designed ? "designed-size" :
             workArea.Contains(target.Bounds) ? "yes" : "no";
         layout.Append("page ").Append(page.Name)
-            .Append(" dpi=").Append(target.DeviceDpi)
+            .Append(" dpi=").Append(Dpi(target))
             .Append(" client=").Append(target.ClientSize.Width).Append('x').Append(target.ClientSize.Height)
             .Append(" window=").Append(target.Width).Append('x').Append(target.Height)
             .Append(" at=").Append(target.Left).Append(',').Append(target.Top)
@@ -284,7 +284,7 @@ internal static class Snapshots
 
         // Read before the forms are closed. The overlay is closed first, then the main form, then
         // its owner.
-        var dpi = target.DeviceDpi;
+        var dpi = Dpi(target);
         if (target != f)
         {
             target.Close();
@@ -293,6 +293,13 @@ internal static class Snapshots
         owner.Close();
         return (stream.ToArray(), dpi);
     }
+
+#if !MONO
+    private static int Dpi(Control c) => c.DeviceDpi;
+#else
+    /// <summary>Mono's WinForms has no DeviceDpi; Xvfb draws at 96 DPI.</summary>
+    private static int Dpi(Control c) => 96;
+#endif
 
     private static void Describe(Control c, int depth, System.Text.StringBuilder sb)
     {
@@ -337,7 +344,7 @@ internal static class Snapshots
             {
                 // The box or circle of a check box or radio button is taken as 22 px at 96 DPI and
                 // scaled, e.g. 33 px at 144 DPI. That room is not available to the text.
-                int glyph = (c is CheckBox || c is RadioButton) ? (int)Math.Round(22 * c.DeviceDpi / 96d) : 0;
+                int glyph = (c is CheckBox || c is RadioButton) ? (int)Math.Round(22 * Dpi(c) / 96d) : 0;
                 // The width the text is given and the height it needs when wrapped to it.
                 var w = Math.Max(1, c.ClientSize.Width - c.Padding.Horizontal - glyph);
                 var need = TextRenderer.MeasureText(c.Text, c.Font, new Size(w, 0),
