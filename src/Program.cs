@@ -76,7 +76,11 @@ static class Program
             // Local namespace limits the single-copy check to the current session. Taken only
             // after the headless branches, so dry runs and sandbox runs never block on it. Held
             // until Main returns.
+#if !MONO
             using var single = new Mutex(true, @"Local\EVROVO.GalacticRacerVR", out var first);
+#else
+            using var single = SingleCopy.Take(out var first);
+#endif
             if (!first)
             {
                 MessageBox.Show("Galactic Racer VR + Motion is already open.", "Galactic Racer VR + Motion",
@@ -113,4 +117,25 @@ static class Program
         // Flushed on every line so output shows at once in the attached console.
         void Print(string s) { Console.Out.WriteLine(s); Console.Out.Flush(); }
     }
+
+#if MONO
+    /// <summary>Mono's named mutexes do not reach other processes; a lock on a file does, and it goes with the process.</summary>
+    sealed class SingleCopy : IDisposable
+    {
+        [DllImport("libc")] static extern int open(string path, int flags, int mode);
+        [DllImport("libc")] static extern int flock(int fd, int operation);
+        [DllImport("libc")] static extern int close(int fd);
+        readonly int fd;
+        SingleCopy(int fd) { this.fd = fd; }
+
+        public static SingleCopy Take(out bool first)
+        {
+            int fd = open(Path.Combine(Path.GetTempPath(), "EVROVO.GalacticRacerVR.lock"), 0x42 /* O_RDWR | O_CREAT */, 0x180 /* 0600 */);
+            first = fd < 0 || flock(fd, 6 /* LOCK_EX | LOCK_NB */) == 0;
+            return new SingleCopy(fd);
+        }
+
+        public void Dispose() { if (fd >= 0) close(fd); }
+    }
+#endif
 }
