@@ -248,7 +248,12 @@ internal static class Snapshots
         }
 
         using var bitmap = new Bitmap(target.Width, target.Height);
+#if !MONO
         target.DrawToBitmap(bitmap, new Rectangle(0, 0, target.Width, target.Height));
+#else
+        // Mono's DrawToBitmap draws a control without its children, so the window is taken from the screen.
+        using (var g = Graphics.FromImage(bitmap)) g.CopyFromScreen(target.Location, Point.Empty, target.Size);
+#endif
         using var stream = new MemoryStream();
         bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
 

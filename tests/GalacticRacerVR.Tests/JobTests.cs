@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -245,14 +244,8 @@ public class JobTests
         using var sb = new Sandbox("gamelink");
         var before = sb.Listing();
         sb.Simulate["stopAfterJournalWrites"] = 8;
-        File.WriteAllText(sb.At("host.json"), sb.Host.ToJsonString());
         // The sandbox ends its own process at the stop, so the stopped run is a program of its own.
-        var exe = typeof(Options).Assembly.Location;
-        using (var p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --root \"{sb.Root}\" --net-dir net --install --yes") { UseShellExecute = false, RedirectStandardOutput = true })!)
-        {
-            p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-        }
+        sb.RunProgram("--net-dir", "net", "--install", "--yes");
         Assert.Contains(sb.Actions(), a => a.Contains("\"action\":\"stopped\""));
         Assert.True(sb.Exists(Sandbox.Install + "/pending.jsonl"));
         sb.Simulate.Remove("stopAfterJournalWrites");
@@ -277,5 +270,28 @@ public class JobTests
         Assert.Equal(code, exit);
         Assert.StartsWith(said, output.Last());
         Assert.Equal(before, Files());
+    }
+}
+
+public class SnapshotTests
+{
+    [Fact]
+    public void Every_page_of_the_window_is_drawn_to_a_picture()
+    {
+        using var sb = new Sandbox("gamelink");
+        sb.Installed();
+        Assert.Equal(0, sb.RunProgram("--snapshot", sb.At("shots")));
+        var pages = Directory.GetFiles(sb.At("shots"), "*.png").Select(Path.GetFileNameWithoutExtension).ToList();
+        Assert.Contains("1-check", pages);
+        Assert.Contains("11-uninstall", pages);
+        Assert.Equal(17, pages.Count);
+        var layout = File.ReadAllText(sb.At("shots/layout.txt"));
+        Assert.Contains("play-button Button", layout);
+        Assert.DoesNotContain("scrolls=CUT", layout);
+        // The picture holds the page, not only the window's background.
+        using var check = new System.Drawing.Bitmap(sb.At("shots/1-check.png"));
+        var colours = new HashSet<int>();
+        for (int x = 0; x < check.Width; x += 3) for (int y = 0; y < check.Height; y += 3) colours.Add(check.GetPixel(x, y).ToArgb());
+        Assert.True(colours.Count > 20, colours.Count + " colours");
     }
 }

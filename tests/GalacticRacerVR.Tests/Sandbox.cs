@@ -124,6 +124,18 @@ internal sealed class Sandbox : IDisposable
         return (code, lines);
     }
 
+    /// <summary>The built program itself run in this sandbox, for what ends its own process or draws windows.</summary>
+    public int RunProgram(params string[] args)
+    {
+        File.WriteAllText(At("host.json"), Host.ToJsonString());
+        var line = string.Join(" ", new[] { typeof(Options).Assembly.Location, "--root", Root }.Concat(args).Select(a => "\"" + a + "\""));
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", line) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Host = (JsonObject)JsonNode.Parse(File.ReadAllText(At("host.json")))!;
+        return p.ExitCode;
+    }
+
     /// <summary>Installed with GameLink's default settings ticks.</summary>
     public void Installed()
     {
