@@ -21,6 +21,8 @@ internal sealed class Player(IHost host, Paths paths, Payload payload, Log log, 
     /// <summary>Where the person's own copy of the motion-compensation file for a form is kept while another form is in place.</summary>
     public static string KeptForm(Paths paths, string form) => Path.Combine(paths.Install, "kept-forms", form + ".ini");
 
+    static RunResult CancelledBeforeStart => new(3, "Play was cancelled before the game started.");
+
     IUi ui = null!;
     Motion motion;
     string? light;
@@ -51,10 +53,10 @@ internal sealed class Player(IHost host, Paths paths, Payload payload, Log log, 
             ui.Status("Starting GameLink...");
             host.OpenUrl("steam://rungameid/" + Bundle.GameLinkAppId);
             if (!WaitFor(() => Running(Motion.GameLink), 60))
-                return new RunResult(6, "GameLink did not start. Start it yourself, then press Play again.");
+                return ui.Cancelled ? CancelledBeforeStart : new RunResult(6, "GameLink did not start. Start it yourself, then press Play again.");
             bool auto = host.FileExists(paths.SettingsDat) && new SettingsDat(host.ReadAllBytes(paths.SettingsDat)).Raw("TryAutoConnect") == "true";
             if (!auto && !ui.Ask("Click your chair in GameLink, then press Continue.", "Continue", "Cancel"))
-                return new RunResult(3, "Play was cancelled before the game started.");
+                return CancelledBeforeStart;
         }
 
         PutMotionCompensation(st);
@@ -69,8 +71,7 @@ internal sealed class Player(IHost host, Paths paths, Payload payload, Log log, 
         host.OpenUrl("steam://rungameid/" + Bundle.GameAppId);
         ProcInfo? game = null;
         if (!WaitFor(() => (game = host.Processes(Bundle.GameExeStem).FirstOrDefault()) != null, GameStartS))
-            return new RunResult(ui.Cancelled ? 3 : 6, ui.Cancelled ? "Play was cancelled before the game started."
-                : $"The game did not start within {GameStartS / 60} minutes. Start Steam and sign in, then press Play again.");
+            return ui.Cancelled ? CancelledBeforeStart : new RunResult(6, $"The game did not start within {GameStartS / 60} minutes. Start Steam and sign in, then press Play again.");
         log.Write($"play: the game runs (pid {game!.Pid})");
         if (host.IsProcessElevated(game.Pid) == true && !host.SelfElevated())
             return new RunResult(2, "The game runs as administrator, so VR cannot be added to it. Start Steam normally (not 'Run as administrator'), then press Play again.");
