@@ -53,7 +53,6 @@ internal interface IHost
     // ---- processes ----
     List<ProcInfo> Processes(string name);
     bool IsRunning(int pid);
-    bool? HasMainWindow(int pid);
     bool? IsProcessElevated(int pid);
     string ProcessImagePath(int pid);
     bool SelfElevated();

@@ -62,7 +62,7 @@ internal sealed class RealHost : HostBase, IHost
 
     public bool IsRunning(int pid) => Find(pid) != null;
 
-    public bool? HasMainWindow(int pid)
+    bool? HasMainWindow(int pid)
     {
         var p = Find(pid);
         try { return p == null ? false : p.MainWindowHandle != IntPtr.Zero; }
