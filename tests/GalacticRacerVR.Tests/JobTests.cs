@@ -27,10 +27,11 @@ public class JobTests
         {
             var bytes = Encoding.ASCII.GetBytes("the installer " + file);
             File.WriteAllBytes(sb.At("net/" + file), bytes);
-            pins[key + ".sha256"] = Sandbox.Sha(bytes);
+            pins[key + ".sha256"] = Hash.Sha256(bytes);
             pins[key + ".size"] = bytes.Length.ToString();
         }
-        pins["dotnet6.sha512"] = BitConverter.ToString(SHA512.Create().ComputeHash(File.ReadAllBytes(sb.At("net/" + Bundle.DotNet6FileName)))).Replace("-", "").ToLowerInvariant();
+        using (var installer = File.OpenRead(sb.At("net/" + Bundle.DotNet6FileName)))
+            pins["dotnet6.sha512"] = Convert.ToHexString(SHA512.HashData(installer)).ToLowerInvariant();
         sb.Simulate["oxrmcInstaller"] = new JsonObject
         {
             ["registry"] = new JsonArray(

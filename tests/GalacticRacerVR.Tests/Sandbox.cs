@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using GalacticRacerVR.Core;
@@ -61,10 +60,10 @@ internal sealed class Sandbox : IDisposable
             {
                 var bytes = Encoding.ASCII.GetBytes("UEVR's " + name);
                 using (var s = zip.CreateEntry("uevr/" + name).Open()) s.Write(bytes, 0, bytes.Length);
-                pins["uevr.file." + name] = Sha(bytes);
+                pins["uevr.file." + name] = Hash.Sha256(bytes);
             }
         var zipBytes = File.ReadAllBytes(At("net/uevr.zip"));
-        pins["uevr.zip.sha256"] = Sha(zipBytes);
+        pins["uevr.zip.sha256"] = Hash.Sha256(zipBytes);
         pins["uevr.zip.size"] = zipBytes.Length.ToString();
         Host = new JsonObject
         {
@@ -78,8 +77,6 @@ internal sealed class Sandbox : IDisposable
 
     static JsonObject Reg(string hive, string key, string name, JsonNode value) =>
         new() { ["hive"] = hive, ["key"] = key, ["name"] = name, ["value"] = value };
-
-    public static string Sha(byte[] b) => BitConverter.ToString(SHA256.Create().ComputeHash(b)).Replace("-", "").ToLowerInvariant();
 
     public JsonObject Simulate => (JsonObject)Host["simulate"]!;
     public JsonArray Processes => (JsonArray)Host["processes"]!;
@@ -107,7 +104,7 @@ internal sealed class Sandbox : IDisposable
     /// <summary>Every file of the pretend PC with its hash.</summary>
     public Dictionary<string, string> Listing() =>
         Directory.GetFiles(At("fake"), "*", SearchOption.AllDirectories)
-            .ToDictionary(f => f.Substring(Root.Length), f => Sha(File.ReadAllBytes(f)));
+            .ToDictionary(f => f.Substring(Root.Length), f => Hash.Sha256(File.ReadAllBytes(f)));
 
     public List<string> Actions() => Exists("actions.jsonl") ? File.ReadAllLines(At("actions.jsonl")).ToList() : new();
 
