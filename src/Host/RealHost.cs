@@ -308,7 +308,10 @@ internal sealed class RealHost : HostBase, IHost
     /// <summary>The shell's own shortcut object; a COMException where there is none.</summary>
     static object Shortcut(string lnkPath)
     {
-        var shell = Type.GetTypeFromProgID("WScript.Shell") ?? throw new COMException("Windows' shortcut maker (WScript.Shell) is not there.");
+        Type shell;
+        try { shell = Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { shell = null; } // Mono: "Unmanaged activation is not supported"
+        if (shell == null) throw new COMException("Windows' shortcut maker (WScript.Shell) is not there.");
         object sh = Activator.CreateInstance(shell);
         return shell.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, sh, new object[] { lnkPath });
     }

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GalacticRacerVR.Tests;
 
-/// <summary>The folder tests and the native move, as they run here under Mono.</summary>
+/// <summary>The folder tests, the native move and the shell's shortcuts, as they run here under Mono.</summary>
 public class MonoPathTests
 {
     [Fact]
@@ -42,5 +42,13 @@ public class MonoPathTests
         Assert.Equal("plugins" + sep + "sub\\", ProfileTree.Rel(root + sep, Path.Combine(root, "plugins", "sub"), true));
         // A sibling that only starts with the root's name is not below it.
         Assert.Equal("x.cfg", ProfileTree.Rel(root, Path.Combine(root + "2", "x.cfg"), false));
+    }
+
+    [Fact]
+    public void RealHost_reads_no_shortcut_target_where_there_is_no_shortcut_maker()
+    {
+        var lnk = Path.GetTempFileName();
+        try { Assert.Null(new RealHost().ShortcutTarget(lnk)); }
+        finally { File.Delete(lnk); }
     }
 }
