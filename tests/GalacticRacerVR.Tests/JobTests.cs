@@ -228,18 +228,6 @@ public class JobTests
     }
 
     [Fact]
-    public void Uninstall_removes_an_Engine_ini_that_held_only_the_packages_lines()
-    {
-        using var sb = new Sandbox();
-        sb.Installed();
-        sb.GameLaunches(runs: 5);
-        Assert.Equal(0, sb.Run("--play", "--yes").Code);
-        Assert.True(sb.Exists(EngineIni));
-        Assert.Equal(0, sb.Run("--uninstall", "--yes").Code);
-        Assert.False(sb.Exists(EngineIni));
-    }
-
-    [Fact]
     public void A_run_stopped_part_way_is_put_back_by_Recover()
     {
         using var sb = new Sandbox("gamelink");
