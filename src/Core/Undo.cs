@@ -170,12 +170,12 @@ internal sealed class TxJournal
         // stays clean.
         try
         {
+            // The journal goes before the saved copies it names: a journal kept without them
+            // could never be undone again.
+            Commit();
             if (Header.BackupDir != null) host.DeleteDirTree(Header.BackupDir);
             foreach (UndoStep u in Steps.Where(s => s.Kind == "remove-empty-dir").Reverse())
                 Undo.CleanEmpty(host, u.Target);
-            // Reached only when nothing above threw; otherwise the journal stays and the next
-            // start repeats the rollback.
-            Commit();
             // The folder tree this run created goes too, deepest first, as far as it is empty.
             if (Header.CreatedTop != null) Undo.CleanEmpty(host, Header.CreatedTop);
         }

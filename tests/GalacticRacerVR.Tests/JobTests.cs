@@ -227,17 +227,25 @@ public class JobTests
         Assert.Equal("[Core.Log]\r\nLogOnline=off\r\n", sb.Read(EngineIni).TrimStart('\r', '\n'));
     }
 
-    [Fact]
-    public void A_run_stopped_part_way_is_put_back_by_Recover()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]   // every step is in the journal, GameLink's settings.dat restored from its saved copy among them
+    public void A_run_stopped_part_way_is_put_back_by_Recover(bool stoppedAtCommit)
     {
         using var sb = new Sandbox("gamelink");
         var before = sb.Listing();
-        sb.Simulate["stopAfterJournalWrites"] = 8;
+        if (stoppedAtCommit) sb.Simulate["stopBeforeCommit"] = true;
+        else sb.Simulate["stopAfterJournalWrites"] = 8;
         // The sandbox ends its own process at the stop, so the stopped run is a program of its own.
         sb.RunProgram("--net-dir", "net", "--install", "--yes");
         Assert.Contains(sb.Actions(), a => a.Contains("\"action\":\"stopped\""));
         Assert.True(sb.Exists(Sandbox.Install + "/pending.jsonl"));
         sb.Simulate.Remove("stopAfterJournalWrites");
+        // A recover stopped too, just before it lets go of the journal, is finished by the next one.
+        sb.Simulate["stopBeforeCommit"] = true;
+        sb.RunProgram("--recover");
+        Assert.True(sb.Exists(Sandbox.Install + "/pending.jsonl"));
+        sb.Simulate.Remove("stopBeforeCommit");
 
         Assert.Equal((0, "MESSAGE: An earlier install was stopped before it finished. Everything it had changed was put back."), Last(sb.Run("--recover")));
         Assert.Equal((0, "MESSAGE: Nothing to put back: no unfinished run was found."), Last(sb.Run("--recover")));
