@@ -58,7 +58,7 @@ sealed class SandboxHost : HostBase, IHost
                 WindowAfter = p["windowAfterSeconds"]?.GetValue<double>() ?? 0,
                 NoWindow = p["noWindow"]?.GetValue<bool>() == true,
                 VisibleFromQuery = p["visibleFromQuery"]?.GetValue<int>() ?? 1,
-                Image = Str(p, "image")?.Replace("{root}", root), Title = Str(p, "title"),
+                Image = Str(p, "image")?.Replace("{root}", this.root), Title = Str(p, "title"),
                 ImageUnknown = p["imageUnknown"]?.GetValue<bool>() == true,
                 ClosesOnRequest = p["closesOnRequest"]?.GetValue<bool>(),
                 Minimized = p["minimized"]?.GetValue<bool>() == true,
@@ -445,7 +445,7 @@ sealed class SandboxHost : HostBase, IHost
         if (code == 0 && sim is not null)
         {
             foreach (var r in sim["registry"] as JsonArray ?? [])
-                registry.Add(new RegEntry { Hive = Str(r, "hive") ?? "HKLM", Key = Str(r, "key"), Name = Str(r, "name"), Value = r["value"]?.DeepClone(), View32 = r["view32"]?.GetValue<bool>() ?? false });
+                registry.Add(new RegEntry { Hive = Str(r, "hive") ?? "HKLM", Key = Str(r, "key") ?? "", Name = Str(r, "name") ?? "", Value = r["value"]?.DeepClone(), View32 = r["view32"]?.GetValue<bool>() ?? false });
             if (sim["files"] is JsonObject files)
                 foreach (var f in files) WriteAllBytes(Resolve(f.Key), Encoding.ASCII.GetBytes(f.Value?.GetValue<string>() ?? ""));
             foreach (var d in sim["dirs"] as JsonArray ?? []) if (d is not null) CreateDir(Resolve(d.GetValue<string>()));

@@ -37,7 +37,8 @@ public class JobTests
             ["registry"] = new JsonArray(
                 new JsonObject { ["hive"] = "HKLM", ["key"] = Bundle.OxrmcUninstallKey, ["name"] = "DisplayVersion", ["value"] = "0.3.10.0" },
                 new JsonObject { ["hive"] = "HKLM", ["key"] = Bundle.OxrmcUninstallKey, ["name"] = "InstallLocation", ["value"] = "{root}/fake/OXRMC" },
-                new JsonObject { ["hive"] = "HKLM", ["key"] = Bundle.ImplicitLayersKey, ["name"] = "{root}/fake/OXRMC/" + Bundle.OxrmcLayerJson, ["value"] = 0 }),
+                new JsonObject { ["hive"] = "HKLM", ["key"] = Bundle.ImplicitLayersKey, ["name"] = "{root}/fake/OXRMC/" + Bundle.OxrmcLayerJson, ["value"] = 0 },
+                new JsonObject { ["hive"] = "HKLM", ["key"] = Bundle.OxrmcUninstallKey, ["value"] = "the key's default value" }),
             ["files"] = new JsonObject { [Sandbox.Local + "/OpenXR-MotionCompensation/OpenXR-MotionCompensation.ini"] = "[startup]\nenabled = 1\n" },
         };
         sb.Simulate["dotnetInstaller"] = new JsonObject { ["dirs"] = new JsonArray("fake/ProgramFiles/dotnet/shared/Microsoft.WindowsDesktop.App/6.0.36", "fake/ProgramFiles/dotnet/shared/Microsoft.NETCore.App/6.0.36") };
