@@ -1075,7 +1075,7 @@ internal sealed class MainForm : Form, IUi
     {
         // Every page starts from an empty body, and its fits are cleared, so no sizing from an old
         // page still runs.
-        body.Controls.Clear();
+        ClearAndDispose(body);
         logBox = null; statusLabel = null; bar = null;
         fits.Clear();
         pageFill = null; pageFillMin = 0;
@@ -1204,7 +1204,8 @@ internal sealed class MainForm : Form, IUi
             reset.CheckedChanged += (_, _) =>
             {
                 app.Opt.ResetTuned = reset.Checked;
-                this.plan = app.NewInstaller().MakePlan(facts!, state, App.ModeOf(job));
+                try { this.plan = app.NewInstaller().MakePlan(facts!, state, App.ModeOf(job)); }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { BeginInvoke(() => ShowFileInUse(e, ShowChecks)); return; }
                 // The page is rebuilt after the handler returns, because Page disposes the check
                 // box whose event is still running.
                 BeginInvoke(ShowPlan);   // the page shows the new plan
@@ -1275,7 +1276,7 @@ internal sealed class MainForm : Form, IUi
         ShowUninstallPage(blockers.Count > 0 ? blockers : u.Describe(state), blockers.Count > 0, () =>
         {
             ProgressPage("Uninstalling...");
-            buttons.Controls.Clear();          // no Uninstall or Cancel click during the run
+            ClearAndDispose(buttons);          // no Uninstall or Cancel click during the run
             var st = state;
             var f = facts!;
             RunWork("uninstall", () => u.Run(st, f, this), r =>
@@ -1321,7 +1322,7 @@ internal sealed class MainForm : Form, IUi
         Buttons(("Cancel", () => Close()), ("Put it back", () =>
         {
             ProgressPage("Putting things back...");
-            buttons.Controls.Clear();
+            ClearAndDispose(buttons);
             RunWork("recover", () => app.Recover(this), r =>
             {
                 Finish(r.Message!, r.Code == 0, r.Code == 0 ? "Done" : "Not finished");
@@ -1453,7 +1454,7 @@ internal sealed class MainForm : Form, IUi
 
     void Buttons(params (string Text, Action Click)[] list)
     {
-        buttons.Controls.Clear();
+        ClearAndDispose(buttons);
         foreach (var (text, click) in list)
         {
             var b = new Button { Text = text, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
@@ -1467,6 +1468,14 @@ internal sealed class MainForm : Form, IUi
             buttons.Controls.Add(b);
         }
         Refit(true);   // buttons added after the page was built would otherwise be cut off the window
+    }
+
+    /// <summary>Takes the controls out of parent and disposes them, so an old page leaves no window handle behind.</summary>
+    static void ClearAndDispose(Control parent)
+    {
+        var old = parent.Controls.Cast<Control>().ToArray();
+        parent.Controls.Clear();
+        foreach (var c in old) c.Dispose();
     }
 
     protected override void Dispose(bool disposing)
