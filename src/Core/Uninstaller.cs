@@ -93,31 +93,31 @@ internal sealed class Uninstaller
 		}
 		// SimHub records are counted separately below. Files neither put back nor left count as
 		// added by this package.
-		List<State.FileRecord> source = st.Files.Where((State.FileRecord r) => !State.IsSimHub(r)).ToList();
-		int value = source.Count((State.FileRecord r) => r.ExistedBefore);
-		int num = source.Count((State.FileRecord r) => this.FoundByOlderRecord(st, r));
-		int num2 = source.Count - value - num;
-		if (value > 0)
+		List<State.FileRecord> files = st.Files.Where(r => !State.IsSimHub(r)).ToList();
+		int restored = files.Count(r => r.ExistedBefore);
+		int left = files.Count(r => FoundByOlderRecord(st, r));
+		int added = files.Count - restored - left;
+		if (restored > 0)
 		{
-			list.Add($"Put back {value} file(s) exactly as they were before the install.");
+			list.Add($"Put back {restored} file(s) exactly as they were before the install.");
 		}
-		if (num > 0)
+		if (left > 0)
 		{
-			list.Add($"Leave {num} file(s) that were there before the install where they are.");
+			list.Add($"Leave {left} file(s) that were there before the install where they are.");
 		}
-		if (num2 > 0)
+		if (added > 0)
 		{
-			list.Add($"Remove the {num2} file(s) this package added" + (st.Files.Any(State.IsBridge) ? ", Sim Racing Studio's link included." : "."));
+			list.Add($"Remove the {added} file(s) this package added" + (st.Files.Any(State.IsBridge) ? ", Sim Racing Studio's link included." : "."));
 		}
 		if (st.Parked.Count > 0)
 		{
-			list.Add("Put back the other mods it moved aside: " + string.Join(", ", st.Parked.Select((State.ParkRecord p) => Path.GetFileName(p.Original))) + ".");
+			list.Add("Put back the other mods it moved aside: " + string.Join(", ", st.Parked.Select(p => Path.GetFileName(p.Original))) + ".");
 		}
 		if (st.SettingsKeys.Count > 0)
 		{
 			list.Add("Set the GameLink settings it changed back to your old values (unless you changed them yourself since).");
 		}
-		if (st.SimHubRecords.Any((State.FileRecord r) => !r.ExistedBefore))
+		if (st.SimHubRecords.Any(r => !r.ExistedBefore))
 		{
 			list.Add("Remove Galactic Racer from SimHub's game list (the entry this package added).");
 		}
@@ -142,7 +142,7 @@ internal sealed class Uninstaller
 		// With no snapshot, or an inferred one, whether the install created the folder decides.
 		if (st.ProfileBefore == null || st.ProfileBefore.Inferred)
 		{
-			return st.CreatedDirs.Any((string x) => SamePath(x, paths.Profile));
+			return st.CreatedDirs.Any(x => SamePath(x, paths.Profile));
 		}
 		return !st.ProfileBefore.Existed;
 	}
@@ -226,20 +226,20 @@ internal sealed class Uninstaller
 	{
 		// The facts are gathered again now rather than taken from the plan, since programs may
 		// have started or closed since.
-		Facts result = Locator.Gather(host, paths);
-		List<string> list = Blockers(result, st);
-		if (list.Count > 0)
+		Facts facts = Locator.Gather(host, paths);
+		List<string> blockers = Blockers(facts, st);
+		if (blockers.Count > 0)
 		{
 			// Code 2: blocked, nothing changed. Code 6: done with notes or unfinished. Code 0:
 			// done.
-			return new RunResult(2, string.Join(" ", list) + " Then run Uninstall again. Nothing was changed.");
+			return new RunResult(2, string.Join(" ", blockers) + " Then run Uninstall again. Nothing was changed.");
 		}
 		// All restore steps are skipped; only the own folder removal is left.
 		if (st.UninstallRestored)
 		{
 			log.Write("an earlier uninstall put everything back and was stopped while it removed this package's own folder; finishing that");
 			Completed = true;
-			return this.RemoveOwnFolder(st, "", keptAny: false, Tail(st));
+			return RemoveOwnFolder(st, "", keptAny: false, Tail(st));
 		}
 		// The snapshot is read before the backup folder exists, so a read failure here really
 		// leaves nothing changed.
@@ -250,22 +250,21 @@ internal sealed class Uninstaller
 		}
 		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
 		{
-			return new RunResult(2, "This game's UEVR folder could not be read (" + ex.Message.TrimEnd(new char[1] { '.' }) + "). Close any program that is using it, then run Uninstall again. Nothing was changed.");
+			return new RunResult(2, "This game's UEVR folder could not be read (" + ex.Message.TrimEnd('.') + "). Close any program that is using it, then run Uninstall again. Nothing was changed.");
 		}
 		// Example: an existing "<stamp>-uninstall" folder gives "<stamp>-uninstall-2", then "-3".
-		string text = host.Now.ToString("yyyyMMdd-HHmmss", Inv) + "-uninstall";
-		dir = Path.Combine(paths.Backups, text);
-		int num = 2;
+		string stamp = host.Now.ToString("yyyyMMdd-HHmmss", Inv) + "-uninstall";
+		dir = Path.Combine(paths.Backups, stamp);
+		int n = 2;
 		while (host.DirExists(dir))
 		{
-			dir = Path.Combine(paths.Backups, text + "-" + num);
-			num++;
+			dir = Path.Combine(paths.Backups, stamp + "-" + n);
+			n++;
 		}
 		host.CreateDir(dir);
 		// Order: the live plugin folder, then one under the live GameLink folder, then the planned
 		// one.
-		string text2 = result.GamePluginsDir ?? ((result.GameLinkDir != null) ? Path.Combine(result.GameLinkDir, "Gameplugins") : null) ?? planFacts?.GamePluginsDir;
-		string gamePluginsDir = text2;
+		string gamePluginsDir = facts.GamePluginsDir ?? ((facts.GameLinkDir != null) ? Path.Combine(facts.GameLinkDir, "Gameplugins") : null) ?? planFacts?.GamePluginsDir;
 		ui?.Status("Uninstalling...");
 		// Written before any change, so a run stopped midway is offered as "finish the uninstall"
 		// next time. A failed write is only logged and the run goes on.
@@ -274,9 +273,9 @@ internal sealed class Uninstaller
 		{
 			WriteState(st);
 		}
-		catch (Exception ex2) when (!(ex2 is GuardViolation))
+		catch (Exception ex) when (!(ex is GuardViolation))
 		{
-			log.Write("could not mark the record 'uninstall under way': " + ex2.Message);
+			log.Write("could not mark the record 'uninstall under way': " + ex.Message);
 		}
 		Step("Sim Racing Studio's link", delegate
 		{
@@ -284,69 +283,69 @@ internal sealed class Uninstaller
 		});
 		foreach (State.FileRecord r in st.Files)
 		{
-			string fileName = paths.TargetFor(r.Payload, gamePluginsDir);
+			string target = paths.TargetFor(r.Payload, gamePluginsDir);
 			// Follows GameLink having moved, but only when the recorded file is gone and the
 			// payload now maps somewhere else.
-			if (!host.FileExists(r.Target) && fileName != null && !fileName.Equals(r.Target, StringComparison.OrdinalIgnoreCase))
+			if (!host.FileExists(r.Target) && target != null && !target.Equals(r.Target, StringComparison.OrdinalIgnoreCase))
 			{
-				log.Write("moved since the install: " + r.Target + " -> " + fileName);
-				r.Target = fileName;
+				log.Write("moved since the install: " + r.Target + " -> " + target);
+				r.Target = target;
 			}
 			// The payload belongs in GameLink's plugin folder, but no such folder can be found any
 			// more.
-			bool programGone = fileName == null && r.Payload.StartsWith("gamelink/Gameplugins/", StringComparison.Ordinal);
+			bool programGone = target == null && r.Payload.StartsWith("gamelink/Gameplugins/", StringComparison.Ordinal);
 			Step(r.Target, delegate
 			{
 				// A SimHub entry changed since the install, or whose SimHub folder is gone, is
 				// handled inside LeaveSimHubLink and skips the normal handling.
-				if (!(r.Payload == "simhub/registration") || !this.LeaveSimHubLink(st, r))
+				if (r.Payload != Bundle.SimHubLinkRel || !LeaveSimHubLink(st, r))
 				{
 					if (r.ExistedBefore && programGone && !host.FileExists(r.Target))
 					{
-						this.notes.Add(r.Target + ": YawVR GameLink is no longer installed, so the file that was there before the install was not put back; its copy is kept at " + (r.OriginalBackup ?? paths.Backups));
-						this.log.Write("GameLink is gone; not put back: " + r.Target);
+						notes.Add(r.Target + ": YawVR GameLink is no longer installed, so the file that was there before the install was not put back; its copy is kept at " + (r.OriginalBackup ?? paths.Backups));
+						log.Write("GameLink is gone; not put back: " + r.Target);
 					}
 					else if (r.ExistedBefore)
 					{
 						if (r.OriginalSha256 != null && Hash.Sha256File(host, r.Target) == r.OriginalSha256)
 						{
 							Undo.Tidy(host, r.Target);
-							this.log.Write("already as before: " + r.Target);
+							log.Write("already as before: " + r.Target);
 						}
 						else if (r.OriginalBackup == null || !host.FileExists(r.OriginalBackup))
 						{
 							if (host.FileExists(r.Target) && Hash.Sha256File(host, r.Target) == r.Sha256)
 							{
-								this.Stash(r.Target, gamePluginsDir, "this package's copy; the saved copy of the original is missing");
-								this.notes.Add(r.Target + ": this package's copy was removed, but the file that was there before the install could not be put back (its saved copy is missing from the backup folder)");
+								Stash(r.Target, gamePluginsDir, "this package's copy; the saved copy of the original is missing");
+								notes.Add(r.Target + ": this package's copy was removed, but the file that was there before the install could not be put back (its saved copy is missing from the backup folder)");
 							}
 							else
 							{
-								this.notes.Add(r.Target + ": the saved copy of the original is missing and the file has been changed since the install, so it was left as it is");
+								notes.Add(r.Target + ": the saved copy of the original is missing and the file has been changed since the install, so it was left as it is");
 							}
 						}
 						else
 						{
 							// This package's copy is moved away first, so the original can take
 							// its place.
-							this.Stash(r.Target, gamePluginsDir, "this package's copy, replaced by the original");
+							Stash(r.Target, gamePluginsDir, "this package's copy, replaced by the original");
 							Undo.PutWhole(host, r.OriginalBackup, r.Target, r.OriginalAttributes);
 							if (r.OriginalSha256 != null && Hash.Sha256File(host, r.Target) != r.OriginalSha256)
 							{
-								this.notes.Add(r.Target + ": restored, but it does not match the original's hash");
+								notes.Add(r.Target + ": restored, but it does not match the original's hash");
 							}
-							this.log.Write("restored " + r.Target);
+							log.Write("restored " + r.Target);
 						}
 					}
-					else if (this.FoundByOlderRecord(st, r))
+					else if (FoundByOlderRecord(st, r))
 					{
-						this.foundBefore.Add(r.Target);
-						this.log.Write("left as it is (there before the install; an older version noted it as this package's): " + r.Target);
+						foundBefore.Add(r.Target);
+						log.Write("left as it is (there before the install; an older version noted it as this package's): " + r.Target);
 					}
 					else
 					{
-						this.Stash(r.Target, gamePluginsDir, "added by this package");
-						this.log.Write("removed (moved to backup) " + r.Target);
+						Stash(r.Target, gamePluginsDir, "added by this package");
+						log.Write("removed (moved to backup) " + r.Target);
 					}
 				}
 			});
@@ -361,11 +360,11 @@ internal sealed class Uninstaller
 					// hash was recorded), otherwise noted.
 					if (host.FileExists(p.Original) && (p.Sha256 == null || Hash.Sha256File(host, p.Original) == p.Sha256))
 					{
-						this.log.Write("already back: " + p.Original);
+						log.Write("already back: " + p.Original);
 					}
 					else
 					{
-						this.notes.Add(p.Original + ": the parked copy is missing");
+						notes.Add(p.Original + ": the parked copy is missing");
 					}
 				}
 				else
@@ -374,10 +373,10 @@ internal sealed class Uninstaller
 					// not collide with it.
 					if (host.FileExists(p.Original))
 					{
-						this.Stash(p.Original, gamePluginsDir, "was in the way of a parked mod");
+						Stash(p.Original, gamePluginsDir, "was in the way of a parked mod");
 					}
 					host.MoveFile(p.Stored, p.Original);
-					this.log.Write("put back " + p.Original);
+					log.Write("put back " + p.Original);
 				}
 			});
 		}
@@ -399,38 +398,38 @@ internal sealed class Uninstaller
 					}
 					else
 					{
-						Dictionary<string, string> dictionary = new Dictionary<string, string>();
+						Dictionary<string, string> changes = new Dictionary<string, string>();
 						foreach (State.KeyRecord sk in st.SettingsKeys)
 						{
-							string text3 = sharedSettings.Raw(sk.Key);
+							string now = sharedSettings.Raw(sk.Key);
 							// Only keys still holding the value the install wrote go back. A key
 							// the user changed since, or one already back, is left.
-							if (text3 == sk.New)
+							if (now == sk.New)
 							{
-								dictionary[sk.Key] = sk.Old;
+								changes[sk.Key] = sk.Old;
 							}
 							else
 							{
-								log.Write("GameLink setting " + sk.Key + " kept at " + (text3 ?? "(none)") + " (changed since install, or already back)");
+								log.Write("GameLink setting " + sk.Key + " kept at " + (now ?? "(none)") + " (changed since install, or already back)");
 							}
 						}
-						if (dictionary.Count != 0)
+						if (changes.Count != 0)
 						{
-							byte[] array = sharedSettings.With(dictionary, out var why);
-							string text4 = ((array == null) ? why : Edit.SettingsDat.VerifyOnly(bytes, array, dictionary));
-							if (text4 != null)
+							byte[] restored = sharedSettings.With(changes, out var why);
+							string problem = ((restored == null) ? why : Edit.SettingsDat.VerifyOnly(bytes, restored, changes));
+							if (problem != null)
 							{
-								notes.Add("GameLink settings were not changed (" + text4 + "); the original is in the backup");
+								notes.Add("GameLink settings were not changed (" + problem + "); the original is in the backup");
 							}
 							else
 							{
 								// The current settings file is copied into the backup before it is
 								// overwritten.
 								host.WriteAllBytesDurable(Path.Combine(dir, "files", Rel(paths.SettingsDat, gamePluginsDir)), bytes);
-								WriteWhole(paths.SettingsDat, array);
-								foreach (KeyValuePair<string, string> item in dictionary)
+								WriteWhole(paths.SettingsDat, restored);
+								foreach (KeyValuePair<string, string> change in changes)
 								{
-									log.Write("GameLink setting " + item.Key + " -> " + (item.Value ?? "(removed, as before the install)"));
+									log.Write("GameLink setting " + change.Key + " -> " + (change.Value ?? "(removed, as before the install)"));
 								}
 							}
 						}
@@ -440,93 +439,93 @@ internal sealed class Uninstaller
 		}
 		Step("Engine.ini", delegate
 		{
-			string text5 = paths.EngineIni + ".vrgd-tmp";
+			string tmp = paths.EngineIni + ".vrgd-tmp";
 			// Taken before any write. The temp file counts too, so a read-only mark left on it
 			// from an interrupted run is kept.
-			bool ro = host.IsReadOnly(paths.EngineIni) || host.IsReadOnly(text5);
-			bool flag = host.FileExists(paths.EngineIni);
+			bool ro = host.IsReadOnly(paths.EngineIni) || host.IsReadOnly(tmp);
+			bool exists = host.FileExists(paths.EngineIni);
 			// With a saved original: if the current file equals it, nothing is done. Otherwise the
 			// current file is backed up. If a saved pre-Play copy merged with this package's lines
 			// gives exactly the current file, that copy wins over the install-time original, so
 			// later user edits survive.
 			if (st.EngineIni != null && st.EngineIni.ExistedBefore && st.EngineIni.OriginalBackup != null && host.FileExists(st.EngineIni.OriginalBackup))
 			{
-				byte[] array = host.ReadAllBytes(st.EngineIni.OriginalBackup);
-				if (flag)
+				byte[] original = host.ReadAllBytes(st.EngineIni.OriginalBackup);
+				if (exists)
 				{
-					byte[] array2 = host.ReadAllBytes(paths.EngineIni);
-					if (array2.SequenceEqual(array))
+					byte[] current = host.ReadAllBytes(paths.EngineIni);
+					if (current.SequenceEqual(original))
 					{
-						ClearTemp(text5);
+						ClearTemp(tmp);
 						log.Write("already as before: " + paths.EngineIni);
 						return;
 					}
-					KeepInBackup(paths.EngineIni, array2, gamePluginsDir, "engine lines, replaced by the original");
-					byte[] array3 = OwnCopyBeforeMerge(array2, payload.Get("engine/engine-fix.ini")?.Bytes());
-					if (array3 != null)
+					KeepInBackup(paths.EngineIni, current, gamePluginsDir, "engine lines, replaced by the original");
+					byte[] own = OwnCopyBeforeMerge(current, payload.Get("engine/engine-fix.ini")?.Bytes());
+					if (own != null)
 					{
-						ReplaceEngineIni(array3, ro);
+						ReplaceEngineIni(own, ro);
 						log.Write("put back your own edit of " + paths.EngineIni + " (made after the install), without this package's lines");
 						return;
 					}
 				}
-				ReplaceEngineIni(array, ro);
-				log.Write("restored " + paths.EngineIni + (flag ? "" : " (it was missing)"));
+				ReplaceEngineIni(original, ro);
+				log.Write("restored " + paths.EngineIni + (exists ? "" : " (it was missing)"));
 			}
-			else if (!flag)
+			else if (!exists)
 			{
-				ClearTemp(text5);
+				ClearTemp(tmp);
 			}
 			else
 			{
-				byte[] array4 = host.ReadAllBytes(paths.EngineIni);
-				byte[] bytes = payload.Get("engine/engine-fix.ini")?.Bytes();
-				byte[] array5;
+				byte[] current = host.ReadAllBytes(paths.EngineIni);
+				byte[] lines = payload.Get("engine/engine-fix.ini")?.Bytes();
+				byte[] removed;
 				try
 				{
 					// Remove returns null when the file holds none of this package's lines.
-					array5 = ((bytes == null) ? null : EngineIni.Remove(array4, bytes));
+					removed = ((lines == null) ? null : EngineIni.Remove(current, lines));
 				}
-				catch (EngineIniTextException ex11)
+				catch (EngineIniTextException ex)
 				{
 					// An unreadable file that names none of this package's keys is no concern. One
 					// that does is noted and left unchanged.
-					if (!EngineIni.MentionsAnyKey(array4, bytes))
+					if (!EngineIni.MentionsAnyKey(current, lines))
 					{
-						log.Write("Engine.ini: " + ex11.Message + "; none of this package's lines in it; left as it is");
-						ClearTemp(text5);
+						log.Write("Engine.ini: " + ex.Message + "; none of this package's lines in it; left as it is");
+						ClearTemp(tmp);
 					}
 					else
 					{
-						log.Write("Engine.ini: " + ex11.Message + "; left as it is");
-						notes.Add(paths.EngineIni + ": " + ex11.Message + ", so it was left as it is (none of this package's lines were put into it)");
+						log.Write("Engine.ini: " + ex.Message + "; left as it is");
+						notes.Add(paths.EngineIni + ": " + ex.Message + ", so it was left as it is (none of this package's lines were put into it)");
 					}
 					return;
 				}
-				if (array5 == null)
+				if (removed == null)
 				{
 					log.Write("Engine.ini: none of this package's lines in it; left as it is");
-					ClearTemp(text5);
+					ClearTemp(tmp);
 				}
 				else
 				{
-					KeepInBackup(paths.EngineIni, array4, gamePluginsDir, "copy before this package's engine lines were taken out");
-					byte[] array6 = OwnCopyBeforeMerge(array4, bytes);
-					if (array6 != null)
+					KeepInBackup(paths.EngineIni, current, gamePluginsDir, "copy before this package's engine lines were taken out");
+					byte[] own = OwnCopyBeforeMerge(current, lines);
+					if (own != null)
 					{
-						ReplaceEngineIni(array6, ro);
+						ReplaceEngineIni(own, ro);
 						log.Write("put back the game's Engine.ini as it was before Play merged this package's lines into it (your own values included)");
 					}
-					else if (array5.Length == 0)
+					else if (removed.Length == 0)
 					{
-						ClearTemp(text5);
+						ClearTemp(tmp);
 						host.MakeWritable(paths.EngineIni);
 						host.DeleteFile(paths.EngineIni);
 						log.Write("removed " + paths.EngineIni + " (it held only this package's lines)");
 					}
 					else
 					{
-						ReplaceEngineIni(array5, ro);
+						ReplaceEngineIni(removed, ro);
 						log.Write("took this package's lines out of " + paths.EngineIni + (ro ? " (its read-only mark was kept)" : ""));
 					}
 				}
@@ -558,9 +557,9 @@ internal sealed class Uninstaller
 				}
 				else
 				{
-					foreach (string item3 in host.ListFiles(st.UserConfigDir, "*", recursive: true))
+					foreach (string file in host.ListFiles(st.UserConfigDir, "*", recursive: true))
 					{
-						Stash(item3, gamePluginsDir, "UEVR settings for this package's copy");
+						Stash(file, gamePluginsDir, "UEVR settings for this package's copy");
 					}
 				}
 			});
@@ -573,12 +572,12 @@ internal sealed class Uninstaller
 		{
 			host.DeleteDirTree(paths.Downloads);
 		});
-		string self = Tail(st);
+		string tail = Tail(st);
 		// Later steps run only when every step so far worked. Otherwise the record is marked
 		// unfinished, and the UEVR folder, SimHub, shortcuts and launcher wait for the next run.
 		if (retry.Count > 0)
 		{
-			return Unfinished(st, self);
+			return Unfinished(st, tail);
 		}
 		Step("this game's UEVR folder", delegate
 		{
@@ -589,27 +588,24 @@ internal sealed class Uninstaller
 		});
 		Step("SimHub's game list entry", delegate
 		{
-			LeftSimHubLink(st);
+			RemoveOrphanSimHubLink(st);
 		});
 		if (retry.Count > 0)
 		{
-			return Unfinished(st, self);
+			return Unfinished(st, tail);
 		}
-		foreach (var path in ShortcutPlaces(st))
+		foreach (var (place, saved, onlyOurs) in ShortcutPlaces(st))
 		{
-			string place = path.Item1;
-			string saved = path.Item2;
-			bool onlyOurs = path.Item3;
 			Step(place, delegate
 			{
 				Undo.Tidy(host, place);
-				bool flag = host.FileExists(place);
+				bool exists = host.FileExists(place);
 				// A place that must hold only this package's shortcut but holds another file is
 				// kept. If that file is byte-identical to the saved earlier shortcut, it is
 				// already back.
-				if (onlyOurs && flag && !IsOurShortcut(place))
+				if (onlyOurs && exists && !IsOurShortcut(place))
 				{
-					if (saved != null && ((ReadOnlySpan<byte>)host.ReadAllBytes(place)).SequenceEqual(host.ReadAllBytes(saved)))
+					if (saved != null && host.ReadAllBytes(place).SequenceEqual(host.ReadAllBytes(saved)))
 					{
 						log.Write("the earlier shortcut is already back: " + place);
 					}
@@ -628,7 +624,7 @@ internal sealed class Uninstaller
 					Undo.PutWhole(host, saved, place, null);
 					log.Write("put back the earlier shortcut " + place);
 				}
-				else if (flag)
+				else if (exists)
 				{
 					host.MakeWritable(place);
 					host.DeleteFile(place);
@@ -637,16 +633,16 @@ internal sealed class Uninstaller
 		}
 		if (retry.Count > 0)
 		{
-			return Unfinished(st, self);
+			return Unfinished(st, tail);
 		}
 		// A running launcher cannot delete itself; its path is handed to the caller for deletion
 		// after exit.
-		bool self2 = host.SelfExePath != null && SamePath(host.SelfExePath, paths.InstalledExe);
+		bool runningLauncher = host.SelfExePath != null && SamePath(host.SelfExePath, paths.InstalledExe);
 		Step("launcher", delegate
 		{
 			if (host.FileExists(paths.InstalledExe))
 			{
-				if (self2)
+				if (runningLauncher)
 				{
 					DeleteAtExit = paths.InstalledExe;
 				}
@@ -658,15 +654,15 @@ internal sealed class Uninstaller
 			}
 		});
 		// Longest paths first, so subfolders are removed before their parents.
-		foreach (string item4 in st.CreatedDirs.OrderByDescending((string x) => x.Length))
+		foreach (string created in st.CreatedDirs.OrderByDescending(x => x.Length))
 		{
-			Step(item4, delegate
+			Step(created, delegate
 			{
-				RemoveEmpty(item4);
+				RemoveEmpty(created);
 			});
 		}
 		Completed = true;
-		string text6 = ((kept.Count > 0) ? (" " + string.Join(" ", kept)) : "");
+		string keptText = ((kept.Count > 0) ? (" " + string.Join(" ", kept)) : "");
 		// With any note, failure or kept copy, the record is moved into the backup and the own
 		// folder stays with its backups. UninstallRestored is not set then.
 		if (notes.Count > 0 || retry.Count > 0 || keptCopies)
@@ -678,9 +674,9 @@ internal sealed class Uninstaller
 			WriteManifest();
 			if (notes.Count > 0 || retry.Count > 0)
 			{
-				return new RunResult(6, "Uninstalled, with " + (notes.Count + retry.Count) + " note(s): " + string.Join("; ", notes.Concat(retry)) + ". The backups are kept in " + paths.Backups + "." + text6 + self);
+				return new RunResult(6, "Uninstalled, with " + (notes.Count + retry.Count) + " note(s): " + string.Join("; ", notes.Concat(retry)) + ". The backups are kept in " + paths.Backups + "." + keptText + tail);
 			}
-			return new RunResult(0, "Uninstalled." + text6 + " Everything else was put back. The backups are kept in " + paths.Backups + "." + self);
+			return new RunResult(0, "Uninstalled." + keptText + " Everything else was put back. The backups are kept in " + paths.Backups + "." + tail);
 		}
 		// Marked before the own folder is touched: if this run is stopped while removing it, the
 		// next run sees UninstallRestored and only finishes that removal.
@@ -689,21 +685,21 @@ internal sealed class Uninstaller
 		{
 			WriteState(st);
 		}
-		catch (Exception ex3) when (!(ex3 is GuardViolation))
+		catch (Exception ex) when (!(ex is GuardViolation))
 		{
-			log.Write("could not mark the record 'everything put back': " + ex3.Message);
+			log.Write("could not mark the record 'everything put back': " + ex.Message);
 		}
-		return RemoveOwnFolder(st, text6, kept.Count > 0, self);
+		return RemoveOwnFolder(st, keptText, kept.Count > 0, tail);
 	}
 
 	private static string Tail(State st)
 	{
-		string text = (st.OxrmcInstalledByUs ? " OpenXR-MotionCompensation was left installed. To remove it, use Windows Settings, Apps; answer Yes when it asks whether to keep your settings, so your other games keep theirs." : "");
+		string tail = (st.OxrmcInstalledByUs ? " OpenXR-MotionCompensation was left installed. To remove it, use Windows Settings, Apps; answer Yes when it asks whether to keep your settings, so your other games keep theirs." : "");
 		if (st.DotNet6InstalledByUs)
 		{
-			text += " The .NET 6 Desktop Runtime was left installed; other programs may use it (Windows Settings, Apps removes it).";
+			tail += " The .NET 6 Desktop Runtime was left installed; other programs may use it (Windows Settings, Apps removes it).";
 		}
-		return text;
+		return tail;
 	}
 
 	/// <summary>
@@ -712,10 +708,10 @@ internal sealed class Uninstaller
 	/// </summary>
 	private RunResult RemoveOwnFolder(State st, string keptText, bool keptAny, string tail)
 	{
-		bool flag = host.SelfExePath != null && SamePath(host.SelfExePath, paths.InstalledExe);
+		bool self = host.SelfExePath != null && SamePath(host.SelfExePath, paths.InstalledExe);
 		if (host.FileExists(paths.InstalledExe))
 		{
-			if (flag)
+			if (self)
 			{
 				DeleteAtExit = paths.InstalledExe;
 			}
@@ -735,16 +731,16 @@ internal sealed class Uninstaller
 		log.Write("everything is back; removing " + paths.Install);
 		log.Suppressed = true;
 		string vrgd = Path.GetDirectoryName(paths.Install);
-		bool flag2 = st.CreatedDirs.Any((string x) => SamePath(x, vrgd));
-		string text = RemoveInstallFolder(flag, flag2);
-		if (flag)
+		bool vrgdOurs = st.CreatedDirs.Any(x => SamePath(x, vrgd));
+		string error = RemoveInstallFolder(self, vrgdOurs);
+		if (self)
 		{
 			DeleteAtExitFolder = paths.Install;
-			DeleteAtExitParent = (flag2 ? vrgd : null);
+			DeleteAtExitParent = (vrgdOurs ? vrgd : null);
 		}
-		if (text != null)
+		if (error != null)
 		{
-			return new RunResult(6, "Uninstalled, but this package's own folder " + paths.Install + " could not be removed completely (" + text + "). Close any program that is using a file in it, then delete that folder." + keptText + tail);
+			return new RunResult(6, "Uninstalled, but this package's own folder " + paths.Install + " could not be removed completely (" + error + "). Close any program that is using a file in it, then delete that folder." + keptText + tail);
 		}
 		if (keptAny)
 		{
@@ -758,24 +754,24 @@ internal sealed class Uninstaller
 	/// </summary>
 	private string RemoveInstallFolder(bool self, bool vrgdOurs)
 	{
-		string text = null;
+		string error = null;
 		// Up to three tries, half a second apart. A clean try clears the earlier error.
 		for (int i = 1; i <= 3; i++)
 		{
 			try
 			{
-				foreach (string item in host.ListDirs(paths.Install, "*"))
+				foreach (string sub in host.ListDirs(paths.Install, "*"))
 				{
-					host.DeleteDirTree(item);
+					host.DeleteDirTree(sub);
 				}
-				foreach (string item2 in host.ListFiles(paths.Install, "*"))
+				foreach (string file in host.ListFiles(paths.Install, "*"))
 				{
 					// When this process is the launcher, it stays, and the folder is left for
 					// deletion after exit.
-					if (!SamePath(item2, paths.StateFile) && (!self || !SamePath(item2, paths.InstalledExe)))
+					if (!SamePath(file, paths.StateFile) && (!self || !SamePath(file, paths.InstalledExe)))
 					{
-						host.MakeWritable(item2);
-						host.DeleteFile(item2);
+						host.MakeWritable(file);
+						host.DeleteFile(file);
 					}
 				}
 				// The record goes last, so if the removal is stopped partway, it is still there
@@ -793,20 +789,20 @@ internal sealed class Uninstaller
 						host.DeleteDirIfEmpty(Path.GetDirectoryName(paths.Install));
 					}
 				}
-				text = null;
+				error = null;
 			}
 			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
 			{
-				text = ex.Message.TrimEnd('.');
+				error = ex.Message.TrimEnd('.');
 				log.Write($"could not remove all of {paths.Install} (try {i}): {ex.Message}");
 				host.Sleep(500);
 				continue;
 			}
 			break;
 		}
-		if (text != null)
+		if (error != null)
 		{
-			return text;
+			return error;
 		}
 		// Without errors the folder can still hold files that were not deleted; that counts as a
 		// failure.
@@ -834,49 +830,46 @@ internal sealed class Uninstaller
 		{
 			Inferred = true
 		};
-		bool flag = st.CreatedDirs.Any((string x) => SamePath(x, paths.Profile));
+		bool made = st.CreatedDirs.Any(x => SamePath(x, paths.Profile));
 		// A folder the install made, or a link, gives a snapshot with no entries.
-		snap.Existed = !flag && host.DirExists(paths.Profile);
+		snap.Existed = !made && host.DirExists(paths.Profile);
 		if (!snap.Existed || host.IsLink(paths.Profile))
 		{
 			return snap;
 		}
-		DateTime? result2 = (DateTime.TryParse(st.InstalledAt, Inv, DateTimeStyles.AssumeLocal, out var result) ? new DateTime?(result) : ((DateTime?)null));
-		List<string> fixed_ = st.Files.Where((State.FileRecord r) => r.ExistedBefore).Select((State.FileRecord r) => r.Target).Concat(st.Parked.Select((State.ParkRecord p) => p.Original))
-			.Where((string x) => x != null)
-			.Select((string x) => Path.GetFullPath(x))
+		DateTime? installedAt = DateTime.TryParse(st.InstalledAt, Inv, DateTimeStyles.AssumeLocal, out var parsed) ? parsed : null;
+		List<string> before = st.Files.Where(r => r.ExistedBefore).Select(r => r.Target).Concat(st.Parked.Select(p => p.Original))
+			.Where(x => x != null)
+			.Select(x => Path.GetFullPath(x))
 			.ToList();
-		foreach (var item in ProfileTree.Walk(host, paths.Profile))
+		foreach (var (path, isDir) in ProfileTree.Walk(host, paths.Profile))
 		{
-			string item2 = item.Item1;
-			bool item3 = item.Item2;
-			string full = Path.GetFullPath(item2);
-			bool flag2;
-			if (!(item3 ? fixed_.Any((string k) => k.StartsWith(full.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) : fixed_.Any((string k) => k.Equals(full, StringComparison.OrdinalIgnoreCase))) && result2.HasValue)
+			string full = Path.GetFullPath(path);
+			bool wasThere;
+			if (!(isDir ? before.Any(k => k.StartsWith(full.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) : before.Any(k => k.Equals(full, StringComparison.OrdinalIgnoreCase))) && installedAt.HasValue)
 			{
-				DateTime? dateTime = host.Created(item2);
-				flag2 = dateTime < result2;
+				wasThere = host.Created(path) < installedAt;
 			}
 			else
 			{
-				flag2 = true;
+				wasThere = true;
 			}
-			if (flag2)
+			if (wasThere)
 			{
 				snap.Entries.Add(new State.ProfileEntry
 				{
-					Rel = ProfileTree.Rel(paths.Profile, item2, item3)
+					Rel = ProfileTree.Rel(paths.Profile, path, isDir)
 				});
 			}
 		}
 		// The record's pre-existing files under the folder, and every folder above them, are
 		// always kept as there before.
-		foreach (string item4 in fixed_.Where((string k) => IsUnder(k, paths.Profile)))
+		foreach (string file in before.Where(k => IsUnder(k, paths.Profile)))
 		{
-			AddEntry(snap, ProfileTree.Rel(paths.Profile, item4, directory: false));
-			for (string text = Path.GetDirectoryName(item4); text != null && IsUnder(text, paths.Profile); text = Path.GetDirectoryName(text))
+			AddEntry(snap, ProfileTree.Rel(paths.Profile, file, directory: false));
+			for (string folder = Path.GetDirectoryName(file); folder != null && IsUnder(folder, paths.Profile); folder = Path.GetDirectoryName(folder))
 			{
-				AddEntry(snap, ProfileTree.Rel(paths.Profile, text, directory: true));
+				AddEntry(snap, ProfileTree.Rel(paths.Profile, folder, directory: true));
 			}
 		}
 		log.Write("this game's UEVR folder before the install, worked out from an older record: " + snap.Entries.Count + " file(s) and folder(s) count as there before");
@@ -885,7 +878,7 @@ internal sealed class Uninstaller
 
 	private static void AddEntry(State.ProfileSnapshot snap, string rel)
 	{
-		if (!snap.Entries.Any((State.ProfileEntry e) => e.Rel.Equals(rel, StringComparison.OrdinalIgnoreCase)))
+		if (!snap.Entries.Any(e => e.Rel.Equals(rel, StringComparison.OrdinalIgnoreCase)))
 		{
 			snap.Entries.Add(new State.ProfileEntry
 			{
@@ -915,7 +908,7 @@ internal sealed class Uninstaller
 		{
 			return;
 		}
-		foreach (string file in foundBefore.Where((string k) => IsUnder(k, paths.Profile)))
+		foreach (string file in foundBefore.Where(k => IsUnder(k, paths.Profile)))
 		{
 			AddEntry(snap, ProfileTree.Rel(paths.Profile, file, directory: false));
 			for (string folder = Path.GetDirectoryName(file); folder != null && IsUnder(folder, paths.Profile); folder = Path.GetDirectoryName(folder))
@@ -947,14 +940,13 @@ internal sealed class Uninstaller
 			log.Write("removed this game's UEVR folder (the install made it): " + paths.Profile);
 			return;
 		}
-		Dictionary<string, State.ProfileEntry> before = snap.Entries.ToDictionary((State.ProfileEntry e) => e.Rel, StringComparer.OrdinalIgnoreCase);
+		Dictionary<string, State.ProfileEntry> before = snap.Entries.ToDictionary(e => e.Rel, StringComparer.OrdinalIgnoreCase);
 		var tree = ProfileTree.Walk(host, paths.Profile).ToList();
 		int removed = 0;
 		int putBack = 0;
 		// Deepest folders first; a folder already removed with its parent is skipped.
-		foreach (var folderItem in tree.Where((x) => x.Item2).OrderByDescending((x) => x.Item1.Length))
+		foreach (string folder in tree.Where(x => x.IsDir).Select(x => x.Path).OrderByDescending(x => x.Length))
 		{
-			string folder = folderItem.Item1;
 			if (before.ContainsKey(ProfileTree.Rel(paths.Profile, folder, directory: true)) || !host.DirExists(folder))
 			{
 				continue;
@@ -969,9 +961,8 @@ internal sealed class Uninstaller
 				log.Write("removed (made after the install): " + folder);
 			}
 		}
-		foreach (var fileItem in tree.Where((x) => !x.Item2))
+		foreach (string file in tree.Where(x => !x.IsDir).Select(x => x.Path))
 		{
-			string file = fileItem.Item1;
 			if (!host.FileExists(file))
 			{
 				continue;
@@ -1029,17 +1020,17 @@ internal sealed class Uninstaller
 	/// Removes a SimHub registration that was made after the install for this package's game definition,
 	/// once that definition is gone.
 	/// </summary>
-	private void LeftSimHubLink(State st)
+	private void RemoveOrphanSimHubLink(State st)
 	{
-		if (st.FileFor("simhub/registration") != null || !host.FileExists(paths.SimHubLink))
+		if (st.FileFor(Bundle.SimHubLinkRel) != null || !host.FileExists(paths.SimHubLink))
 		{
 			return;
 		}
 		// Only a link known not to exist before the install is removed. When that is unknown, it
 		// goes only if the install made the UEVR folder. It also has to point at this package's
 		// game definition, which must be gone.
-		bool flag = st.SimHubLinkExistedBefore == false || (!st.SimHubLinkExistedBefore.HasValue && ProfileMadeByInstall(st));
-		if (!flag)
+		bool mayRemove = st.SimHubLinkExistedBefore == false || (!st.SimHubLinkExistedBefore.HasValue && ProfileMadeByInstall(st));
+		if (!mayRemove)
 		{
 			return;
 		}
@@ -1058,10 +1049,10 @@ internal sealed class Uninstaller
 	/// </summary>
 	private bool LeaveSimHubLink(State st, State.FileRecord r)
 	{
-		string text = Path.GetDirectoryName(r.Target);
+		string folder = Path.GetDirectoryName(r.Target);
 		if (!host.FileExists(r.Target))
 		{
-			if (r.ExistedBefore && !host.DirExists(text))
+			if (r.ExistedBefore && !host.DirExists(folder))
 			{
 				notes.Add(r.Target + ": SimHub's own folder is gone, so the SimHub game list entry that was there before the install was not put back; its copy is kept at " + (r.OriginalBackup ?? paths.Backups));
 				log.Write("SimHub's folder is gone; not put back: " + r.Target);
@@ -1069,20 +1060,20 @@ internal sealed class Uninstaller
 			}
 			return false;
 		}
-		string value = Hash.Sha256File(host, r.Target);
+		string sha = Hash.Sha256File(host, r.Target);
 		// False means normal handling: the entry is this package's, the earlier one, or still
 		// points at this package's definition.
-		if (value == r.Sha256 || (r.ExistedBefore && r.OriginalSha256 != null && value == r.OriginalSha256))
+		if (sha == r.Sha256 || (r.ExistedBefore && r.OriginalSha256 != null && sha == r.OriginalSha256))
 		{
 			return false;
 		}
-		string path = st.FileFor("simhub/GalacticRacer.simdef")?.Target ?? paths.SimHubDef;
-		string path2 = SimHubLink.PointsAt(host.ReadAllBytes(r.Target), text);
-		if (path2 != null && SamePath(path2, path))
+		string def = st.FileFor(Bundle.SimHubDefRel)?.Target ?? paths.SimHubDef;
+		string pointsAt = SimHubLink.PointsAt(host.ReadAllBytes(r.Target), folder);
+		if (pointsAt != null && SamePath(pointsAt, def))
 		{
 			return false;
 		}
-		log.Write("SimHub's game list entry was changed since the install (it points at " + (path2 ?? "nothing") + "); left as it is: " + r.Target);
+		log.Write("SimHub's game list entry was changed since the install (it points at " + (pointsAt ?? "nothing") + "); left as it is: " + r.Target);
 		kept.Add("SimHub's game list entry " + r.Target + " was changed after the install and no longer points at this package's game definition, so it was left as it is" + ((r.ExistedBefore && r.OriginalBackup != null) ? ("; the entry that was there before the install is kept in " + r.OriginalBackup + ".") : "."));
 		if (r.ExistedBefore && r.OriginalBackup != null)
 		{
@@ -1119,50 +1110,49 @@ internal sealed class Uninstaller
 	/// </summary>
 	private List<(string Place, string Saved, bool OnlyOurs)> ShortcutPlaces(State st)
 	{
-		string[] all = new string[3] { paths.DesktopLink, paths.StartMenuLink, paths.StartMenuUninstallLink };
+		string[] all = { paths.DesktopLink, paths.StartMenuLink, paths.StartMenuUninstallLink };
 		List<(string Place, string Saved, bool OnlyOurs)> list = new List<(string Place, string Saved, bool OnlyOurs)>();
 		void Put(string place, string saved, bool onlyOurs)
 		{
 			// One entry per place. A later call adds a saved copy only where none is set yet, and
 			// OnlyOurs stays set once set.
-			int num = list.FindIndex(((string Place, string Saved, bool OnlyOurs) x) => SamePath(x.Place, place));
-			if (num < 0)
+			int i = list.FindIndex(x => SamePath(x.Place, place));
+			if (i < 0)
 			{
 				list.Add((place, saved, onlyOurs));
 			}
 			else
 			{
-				list[num] = (list[num].Place, list[num].Saved ?? saved, list[num].OnlyOurs || onlyOurs);
+				list[i] = (list[i].Place, list[i].Saved ?? saved, list[i].OnlyOurs || onlyOurs);
 			}
 		}
 		foreach (string lnk in st.Shortcuts)
 		{
-			string saved3;
-			string saved2 = ((st.ShortcutOriginals != null && st.ShortcutOriginals.TryGetValue(lnk, out saved3) && saved3 != null && host.FileExists(saved3)) ? saved3 : null);
-			string text = all.FirstOrDefault((string n) => SamePath(n, lnk)) ?? all.FirstOrDefault((string n) => SameKind(n, lnk));
-			if (text == null || SamePath(text, lnk))
+			string saved = ((st.ShortcutOriginals != null && st.ShortcutOriginals.TryGetValue(lnk, out var copy) && copy != null && host.FileExists(copy)) ? copy : null);
+			string now = all.FirstOrDefault(n => SamePath(n, lnk)) ?? all.FirstOrDefault(n => SameKind(n, lnk));
+			if (now == null || SamePath(now, lnk))
 			{
-				Put(lnk, saved2, onlyOurs: true);
+				Put(lnk, saved, onlyOurs: true);
 				continue;
 			}
-			log.Write("the folder of " + lnk + " is now " + Path.GetDirectoryName(text));
+			log.Write("the folder of " + lnk + " is now " + Path.GetDirectoryName(now));
 			// The old place still holds this package's shortcut, so both places are dealt with.
 			// Otherwise the earlier shortcut is put back at the new place.
 			if (host.FileExists(lnk) && IsOurShortcut(lnk))
 			{
-				Put(lnk, saved2, onlyOurs: true);
-				Put(text, null, onlyOurs: true);
+				Put(lnk, saved, onlyOurs: true);
+				Put(now, null, onlyOurs: true);
 			}
 			else
 			{
-				Put(text, saved2, onlyOurs: true);
+				Put(now, saved, onlyOurs: true);
 			}
 		}
 		// Known places not in the record are taken only when they hold a shortcut to the installed
 		// launcher.
 		foreach (string path in all)
 		{
-			if (!list.Any(((string Place, string Saved, bool OnlyOurs) x) => SamePath(x.Place, path)) && IsOurShortcut(path))
+			if (!list.Any(x => SamePath(x.Place, path)) && IsOurShortcut(path))
 			{
 				Put(path, null, onlyOurs: true);
 				log.Write("this package's shortcut found at " + path);
@@ -1204,14 +1194,14 @@ internal sealed class Uninstaller
 		{
 			return false;
 		}
-		string text = host.ShortcutTarget(lnk);
-		if (text == null)
+		string target = host.ShortcutTarget(lnk);
+		if (target == null)
 		{
 			return false;
 		}
 		try
 		{
-			return Path.GetFullPath(text).Equals(Path.GetFullPath(paths.InstalledExe), StringComparison.OrdinalIgnoreCase);
+			return Path.GetFullPath(target).Equals(Path.GetFullPath(paths.InstalledExe), StringComparison.OrdinalIgnoreCase);
 		}
 		catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is PathTooLongException)
 		{
@@ -1221,18 +1211,18 @@ internal sealed class Uninstaller
 
 	private void KeepInBackup(string path, byte[] bytes, string gamePluginsDir, string why)
 	{
-		string text = Path.Combine(dir, "files", Rel(path, gamePluginsDir));
-		int num = 2;
-		while (host.FileExists(text))
+		string stored = Path.Combine(dir, "files", Rel(path, gamePluginsDir));
+		int n = 2;
+		while (host.FileExists(stored))
 		{
-			text = Path.Combine(dir, "files", Rel(path, gamePluginsDir) + "." + num);
-			num++;
+			stored = Path.Combine(dir, "files", Rel(path, gamePluginsDir) + "." + n);
+			n++;
 		}
-		host.WriteAllBytesDurable(text, bytes);
+		host.WriteAllBytesDurable(stored, bytes);
 		manifest.Add(new
 		{
 			original = path,
-			stored = text,
+			stored,
 			sha256 = Hash.Sha256(bytes),
 			why
 		});
@@ -1250,15 +1240,15 @@ internal sealed class Uninstaller
 		}
 		// File names compared ordinally, descending, taken as newest first. A copy that cannot be
 		// merged is skipped.
-		foreach (string item in host.ListFiles(Path.Combine(paths.Backups, "engine-ini"), "*.ini").OrderByDescending((string x) => Path.GetFileName(x), StringComparer.Ordinal))
+		foreach (string file in host.ListFiles(Path.Combine(paths.Backups, "engine-ini"), "*.ini").OrderByDescending(x => Path.GetFileName(x), StringComparer.Ordinal))
 		{
-			byte[] array = host.ReadAllBytes(item);
+			byte[] copy = host.ReadAllBytes(file);
 			try
 			{
-				byte[] array2 = EngineIni.Merge(array, lines);
-				if (array2 != null && ((ReadOnlySpan<byte>)array2).SequenceEqual(now))
+				byte[] merged = EngineIni.Merge(copy, lines);
+				if (merged != null && merged.SequenceEqual(now))
 				{
-					return array;
+					return copy;
 				}
 			}
 			catch (EngineIniTextException)
@@ -1282,18 +1272,18 @@ internal sealed class Uninstaller
 	/// </summary>
 	private void ReplaceEngineIni(byte[] data, bool readOnly)
 	{
-		string text = paths.EngineIni + ".vrgd-tmp";
-		ClearTemp(text);
-		host.WriteAllBytesDurable(text, data);
+		string tmp = paths.EngineIni + ".vrgd-tmp";
+		ClearTemp(tmp);
+		host.WriteAllBytesDurable(tmp, data);
 		// The temp file is marked first, so the mark comes along with the move.
 		if (readOnly)
 		{
-			host.MakeReadOnly(text);
+			host.MakeReadOnly(tmp);
 		}
 		host.MakeWritable(paths.EngineIni);
 		try
 		{
-			host.MoveFile(text, paths.EngineIni);
+			host.MoveFile(tmp, paths.EngineIni);
 		}
 		catch (Exception ex) when (!(ex is GuardViolation))
 		{
@@ -1314,24 +1304,24 @@ internal sealed class Uninstaller
 
 	private void WriteWhole(string path, byte[] data)
 	{
-		string text = path + ".vrgd-tmp";
+		string tmp = path + ".vrgd-tmp";
 		// The target is touched only by the final move. On failure the temp file is removed and
 		// the error passes on.
 		try
 		{
-			if (host.FileExists(text))
+			if (host.FileExists(tmp))
 			{
-				host.MakeWritable(text);
-				host.DeleteFile(text);
+				host.MakeWritable(tmp);
+				host.DeleteFile(tmp);
 			}
-			host.WriteAllBytesDurable(text, data);
-			host.MoveFile(text, path);
+			host.WriteAllBytesDurable(tmp, data);
+			host.MoveFile(tmp, path);
 		}
 		catch (Exception)
 		{
 			try
 			{
-				host.DeleteFile(text);
+				host.DeleteFile(tmp);
 			}
 			catch (Exception ex2) when (!(ex2 is GuardViolation))
 			{
@@ -1364,9 +1354,9 @@ internal sealed class Uninstaller
 		{
 			return;
 		}
-		foreach (string item in host.ListDirs(d, "*"))
+		foreach (string sub in host.ListDirs(d, "*"))
 		{
-			RemoveEmpty(item);
+			RemoveEmpty(sub);
 		}
 		host.DeleteDirIfEmpty(d);
 	}
