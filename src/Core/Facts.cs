@@ -43,7 +43,7 @@ internal sealed class Facts
     /// <summary>
     /// Matched ignoring case; any other key counts as not on beta.
     /// </summary>
-    public bool GameLinkOnBeta { get => GameLinkBetaKey != null && GameLinkBetaKey.Equals("beta", StringComparison.OrdinalIgnoreCase); }
+    public bool GameLinkOnBeta { get => GameLinkBetaKey != null && GameLinkBetaKey.Equals(Bundle.GameLinkBetaBranch, StringComparison.OrdinalIgnoreCase); }
     public bool SimHubProgramFound => SimHubDir != null;
     public List<string> Libraries = new();
     public List<ProcInfo> Game = new();
@@ -58,7 +58,7 @@ internal sealed class Facts
     public List<string> OlderBridgesRunning = new();
     public bool SrsInstalled => SrsDir != null;
     public bool SrsRunning => Srs.Count > 0;
-    public bool OxrmcNeedsInstall { get => OxrmcVersion == null || !Version.TryParse(OxrmcVersion, out Version v) || v < Version.Parse("0.3.10.0"); }
+    public bool OxrmcNeedsInstall { get => OxrmcVersion == null || !Version.TryParse(OxrmcVersion, out Version v) || v < Version.Parse(Bundle.OxrmcVersion); }
     public bool GameRunning => Game.Count > 0;
     public bool GameLinkRunning => GameLink.Count > 0;
     public bool InjectorRunning => Injectors.Count > 0;
@@ -66,5 +66,5 @@ internal sealed class Facts
     /// <summary>
     /// Unlike OxrmcNeedsInstall, an unknown or unreadable version counts as not too old.
     /// </summary>
-    public bool SimHubTooOld { get => SimHubVersion != null && Version.TryParse(SimHubVersion, out Version v) && v < Version.Parse("9.11.5"); }
+    public bool SimHubTooOld { get => SimHubVersion != null && Version.TryParse(SimHubVersion, out Version v) && v < Version.Parse(Bundle.SimHubMinVersion); }
 }

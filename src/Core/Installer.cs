@@ -140,8 +140,8 @@ internal sealed class Installer
     public DownloadItem UevrItem => new()
     {
         Name = "UEVR",
-        Url = "https://github.com/joeyhodge/UEVR/releases/download/100826steamframep2/uevr.zip",
-        FileName = "uevr-100826steamframep2.zip",
+        Url = Bundle.UevrUrl,
+        FileName = Bundle.UevrZipName,
         Sha256 = Bundle.UevrZipHash(host),
         Size = Bundle.UevrSize(host),
     };
@@ -149,8 +149,8 @@ internal sealed class Installer
     public DownloadItem OxrmcItem => new()
     {
         Name = "OpenXR-MotionCompensation",
-        Url = "https://github.com/BuzzteeBear/OpenXR-MotionCompensation/releases/download/v0.3.10.0-beta/Install_OpenXR-MotionCompensation_0.3.10.0.exe",
-        FileName = "Install_OpenXR-MotionCompensation_0.3.10.0.exe",
+        Url = Bundle.OxrmcUrl,
+        FileName = Bundle.OxrmcFileName,
         Sha256 = Bundle.OxrmcHash(host),
         Size = Bundle.OxrmcInstallerSize(host),
     };
@@ -158,8 +158,8 @@ internal sealed class Installer
     public DownloadItem DotNet6Item => new()
     {
         Name = ".NET 6 Desktop Runtime",
-        Url = "https://builds.dotnet.microsoft.com/dotnet/WindowsDesktop/6.0.36/windowsdesktop-runtime-6.0.36-win-x64.exe",
-        FileName = "windowsdesktop-runtime-6.0.36-win-x64.exe",
+        Url = Bundle.DotNet6Url,
+        FileName = Bundle.DotNet6FileName,
         Sha256 = Bundle.DotNet6Hash(host),
         Sha512 = Bundle.DotNet6Hash512(host),
         Size = Bundle.DotNet6InstallerSize(host),
@@ -259,7 +259,7 @@ internal sealed class Installer
 
         // OXRMC
         bool oxrmcTested = f.OxrmcVersion != null && Version.TryParse(f.OxrmcVersion, out var v)
-                           && v == Version.Parse("0.3.10.0");
+                           && v == Version.Parse(Bundle.OxrmcVersion);
         // The first matching case wins. A layer switched off by the environment variable would
         // stay off whatever is installed, so it comes before the install check. NeedOxrmc is also
         // held back in that case.
@@ -311,7 +311,7 @@ internal sealed class Installer
             plan.Notes.Add($"These UEVR plugins in {paths.GlobalUevrPlugins} also load into this game: {string.Join(", ", f.GlobalUevrPlugins)}.");
 
         // The tested build id is fixed here. An unknown build id (null) gives no note.
-        if (f.GameBuildId != null && f.GameBuildId != "25801363")
+        if (f.GameBuildId != null && f.GameBuildId != Bundle.TestedGameBuildId)
             plan.Notes.Add("The game has updated since this package was tested. If VR or motion stops working, look for a newer version of this package.");
 
         // Frame generation was only tested off.
@@ -449,7 +449,7 @@ internal sealed class Installer
         plan.DotNet6Cached = CachedValid(DotNet6Item);
         // Every pinned UEVR file is hashed in place. One missing or changed file is enough to set
         // UEVR up again from the zip.
-        plan.NeedUevr = !UevrCopyOk("100826steamframep2");
+        plan.NeedUevr = !UevrCopyOk(Bundle.UevrTag);
         plan.UevrCached = CachedValid(UevrItem);
 
         plan.NeedShortcuts = !host.FileExists(paths.DesktopLink)
@@ -465,7 +465,7 @@ internal sealed class Installer
         // the UEVR build, the chosen program, the form, or a leftover SrsCompensation value, which
         // Apply clears.
         plan.NeedState = firstTime || st!.BundleVersion != payload.Version.ToString(3)
-                      || st.UevrTag != "100826steamframep2"
+                      || st.UevrTag != Bundle.UevrTag
                       || MotionChoice.Id(plan.Motion) != MotionChoice.Id(plan.MotionBefore.GetValueOrDefault())
                       || st.OxrmcForm != plan.OxrmcForm
                       || st.SrsCompensation is not null;
@@ -491,7 +491,7 @@ internal sealed class Installer
         // A form with no file in the payload falls back to the shipped default file.
         if (pf.Rel == "oxrmc/UEVR_SWGR-Win64-Shipping.ini")
             return payload.Get(State.FormRel(form)) ?? pf;
-        if (pf.Rel != "uevr-profile/galactic_racer_motion.cfg")
+        if (pf.Rel != Bundle.MotionCfgRel)
             return pf;
         byte[] own = pf.Bytes();
         byte[] ported = ports.ApplyToCfg(own);
@@ -559,7 +559,7 @@ internal sealed class Installer
     private void PlanSimHub(Plan plan, Facts f)
     {
         // No entry in the payload means nothing is planned, and no note is given.
-        var entry = payload.Get("simhub/GalacticRacer.simdef");
+        var entry = payload.Get(Bundle.SimHubDefRel);
         if (entry is null) return;
 
         var sh = new SimHubStep
@@ -731,13 +731,13 @@ internal sealed class Installer
                           ? " Your current one is backed up first." : ""));
 
         var bridge = plan.Writes.Where(s => s.File.Rel.StartsWith("bridge/", StringComparison.Ordinal)).ToList();
-        if (bridge.Any(s => s.File.Rel == "bridge/EVROVO-Telemetry-Bridge.exe"))
+        if (bridge.Any(s => s.File.Rel == Bundle.BridgeExeRel))
             lines.Add("Put Sim Racing Studio's link (the EVROVO Telemetry Bridge, which sends the game's motion to Sim Racing Studio) in " + paths.Bridge +
                       ". With Sim Racing Studio chosen on the Play page, Play starts it out of sight when the game starts, and it closes by itself when the game closes.");
-        if (bridge.Any(s => s.File.Rel == "bridge/galactic-racer-srs-tuning.cfg"))
-            lines.Add("Put its motion settings file (" + Path.GetFileName("bridge/galactic-racer-srs-tuning.cfg") +
+        if (bridge.Any(s => s.File.Rel == Bundle.BridgeTuningRel))
+            lines.Add("Put its motion settings file (" + Path.GetFileName(Bundle.BridgeTuningRel) +
                       ": the strength and direction of each movement) there too."
-                      + (bridge.Any(s => s.File.Rel == "bridge/galactic-racer-srs-tuning.cfg" && s.Action == FileAction.Replace)
+                      + (bridge.Any(s => s.File.Rel == Bundle.BridgeTuningRel && s.Action == FileAction.Replace)
                           ? " Your current one is backed up first." : ""));
 
         if (plan.Writes.Any(s => s.File.Rel.StartsWith("oxrmc/")))
@@ -906,9 +906,9 @@ internal sealed class Installer
     private void EnsureStillClosed(bool gameLink)
     {
         // GameLink only counts when this run touches it.
-        string? started = gameLink && host.Processes("YawVR GameLink").Count > 0 ? "GameLink was started"
-                        : host.Processes("SWGR-Win64-Shipping").Count > 0 ? "The game was started"
-                        : host.Processes("UEVRInjector").Count > 0 ? "A UEVR window was opened"
+        string? started = gameLink && host.Processes(Bundle.GameLinkProcess).Count > 0 ? "GameLink was started"
+                        : host.Processes(Bundle.GameExeStem).Count > 0 ? "The game was started"
+                        : host.Processes(Bundle.InjectorProcess).Count > 0 ? "A UEVR window was opened"
                         : null;
         if (started != null)
             throw new ApplyError(6, started + " while this was installing, so it stopped. Close it, then run this again.");
@@ -1017,8 +1017,8 @@ internal sealed class Installer
         // alone.
         foreach (var (rel, target, bytes, action) in new[]
         {
-            ("simhub/GalacticRacer.simdef", sh.DefTarget, sh.DefBytes, sh.DefAction),
-            ("simhub/registration", sh.LinkTarget, sh.LinkBytes, sh.LinkAction),
+            (Bundle.SimHubDefRel, sh.DefTarget, sh.DefBytes, sh.DefAction),
+            (Bundle.SimHubLinkRel, sh.LinkTarget, sh.LinkBytes, sh.LinkAction),
         })
         {
             if (action == FileAction.Same) continue;
@@ -1064,7 +1064,7 @@ internal sealed class Installer
                 };
                 state.Files.Add(record);
             }
-            else if (rel == "simhub/registration" && backup != null && sha != record.Sha256)
+            else if (rel == Bundle.SimHubLinkRel && backup != null && sha != record.Sha256)
             {
                 log.Write("SimHub's game list entry was changed since this package wrote it; the one it replaced now is the one the uninstall puts back: " + backup);
                 record.ExistedBefore = true;
@@ -1213,7 +1213,7 @@ internal sealed class Installer
                 // stays set.
                 state.OxrmcInstalledByUs = state.OxrmcInstalledByUs || f.OxrmcVersion == null;
             }
-            if (plan.NeedUevr) ExtractUevr(uevrZip!, "100826steamframep2", ui);
+            if (plan.NeedUevr) ExtractUevr(uevrZip!, Bundle.UevrTag, ui);
 
             // Nothing that writes is running any more? Everything below writes files.
             ui?.Status("Setting up the files...");
@@ -1355,8 +1355,8 @@ internal sealed class Installer
             state.SrsCompensation = null;
             // Repair does not ask again, so the earlier license record stays.
             if (plan.LicenseAccepted != null) state.License = plan.LicenseAccepted;
-            state.UevrTag = "100826steamframep2";
-            state.InjectorPath = paths.Injector("100826steamframep2");
+            state.UevrTag = Bundle.UevrTag;
+            state.InjectorPath = paths.Injector(Bundle.UevrTag);
             state.UninstallIncomplete = false;
             if (!firstTime) state.UpdatedAt = host.Now.ToString("s", Inv);
 

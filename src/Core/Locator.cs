@@ -66,14 +66,14 @@ namespace GalacticRacerVR.Core
                 }
             }
 
-            var game = FindApp(host, f.Libraries, "4078430");
+            var game = FindApp(host, f.Libraries, Bundle.GameAppId);
             if (game != null)
             {
                 f.GameInstalled = true;
                 f.GameDir = game.Value.dir;
                 f.GameBuildId = game.Value.buildid;
             }
-            var link = FindApp(host, f.Libraries, "3376270");
+            var link = FindApp(host, f.Libraries, Bundle.GameLinkAppId);
             if (link != null)
             {
                 f.GameLinkDir = link.Value.dir;
@@ -90,7 +90,7 @@ namespace GalacticRacerVR.Core
 
             f.SettingsDatExists = host.FileExists(paths.SettingsDat);
 
-            f.OpenXrRuntime = host.RegRead(Hive.LocalMachine, @"SOFTWARE\Khronos\OpenXR\1", "ActiveRuntime") as string;
+            f.OpenXrRuntime = host.RegRead(Hive.LocalMachine, Bundle.OpenXrKey, "ActiveRuntime") as string;
 
             // OXR-MC may be registered in either registry view, so check both instead of
             // reporting the install tool as missing.
@@ -98,10 +98,10 @@ namespace GalacticRacerVR.Core
             {
                 // The first view holding a string DisplayVersion wins, and InstallLocation is read
                 // from that same view.
-                if (host.RegRead(Hive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{A6E4E3AB-454E-4B79-BDCD-A11B4E1AAF4D}_is1", "DisplayVersion", wow) is string oxrmcVer)
+                if (host.RegRead(Hive.LocalMachine, Bundle.OxrmcUninstallKey, "DisplayVersion", wow) is string oxrmcVer)
                 {
                     f.OxrmcVersion = oxrmcVer;
-                    f.OxrmcInstallDir = host.RegRead(Hive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{A6E4E3AB-454E-4B79-BDCD-A11B4E1AAF4D}_is1", "InstallLocation", wow) as string;
+                    f.OxrmcInstallDir = host.RegRead(Hive.LocalMachine, Bundle.OxrmcUninstallKey, "InstallLocation", wow) as string;
                     break;
                 }
             }
@@ -113,17 +113,17 @@ namespace GalacticRacerVR.Core
                 // loop does not stop at a match, so the last matching value decides. A non-integer
                 // value gives null (unknown), not false.
                 var oxrmcLayerValue = f.OxrmcInstallDir == null ? null
-                    : Path.Combine(f.OxrmcInstallDir, "XR_APILAYER_NOVENDOR_motion_compensation.json");
-                foreach (var vn in host.RegValueNames(Hive.LocalMachine, @"SOFTWARE\Khronos\OpenXR\1\ApiLayers\Implicit", false))
+                    : Path.Combine(f.OxrmcInstallDir, Bundle.OxrmcLayerJson);
+                foreach (var vn in host.RegValueNames(Hive.LocalMachine, Bundle.ImplicitLayersKey, false))
                 {
                     bool isOxrmc = oxrmcLayerValue != null ? vn.Equals(oxrmcLayerValue, StringComparison.OrdinalIgnoreCase)
                         : vn.EndsWith(@"\XR_APILAYER_NOVENDOR_motion_compensation.json", StringComparison.OrdinalIgnoreCase);
                     if (isOxrmc)
-                        f.OxrmcLayerEnabled = host.RegRead(Hive.LocalMachine, @"SOFTWARE\Khronos\OpenXR\1\ApiLayers\Implicit", vn, false) is int layerVal
+                        f.OxrmcLayerEnabled = host.RegRead(Hive.LocalMachine, Bundle.ImplicitLayersKey, vn, false) is int layerVal
                             ? layerVal == 0 : (bool?)null;
                 }
                 // Any non-empty value counts as disabling, including "0".
-                f.OxrmcDisabledByEnv = !string.IsNullOrEmpty(host.Env("DISABLE_XR_APILAYER_NOVENDOR_motion_compensation"));
+                f.OxrmcDisabledByEnv = !string.IsNullOrEmpty(host.Env(Bundle.OxrmcDisableEnv));
                 f.OxrmcGlobalIniExists = host.FileExists(paths.OxrmcGlobalIni);
                 if (f.OxrmcGlobalIniExists)
                 {
@@ -152,13 +152,13 @@ namespace GalacticRacerVR.Core
             }
             var simhubProbes = new List<(string dir, string ver)>
             {
-                (host.RegRead(Hive.CurrentUser, @"SOFTWARE\SimHub", "InstallDirectory") as string,
-                 host.RegRead(Hive.CurrentUser, @"SOFTWARE\SimHub", "LastInstalledVersion") as string),
+                (host.RegRead(Hive.CurrentUser, Bundle.SimHubUserKey, "InstallDirectory") as string,
+                 host.RegRead(Hive.CurrentUser, Bundle.SimHubUserKey, "LastInstalledVersion") as string),
             };
             foreach (var simhubWow in new[] { false, true })
                 simhubProbes.Add((
-                    host.RegRead(Hive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{019253FE-5A17-42BE-A6B8-D71A729FA5DE}_is1", "InstallLocation", simhubWow) as string,
-                    host.RegRead(Hive.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{019253FE-5A17-42BE-A6B8-D71A729FA5DE}_is1", "DisplayVersion", simhubWow) as string));
+                    host.RegRead(Hive.LocalMachine, Bundle.SimHubUninstallKey, "InstallLocation", simhubWow) as string,
+                    host.RegRead(Hive.LocalMachine, Bundle.SimHubUninstallKey, "DisplayVersion", simhubWow) as string));
             // Version and folder are taken independently. The version comes from the first probe
             // that has one; the folder comes from the first probe whose folder holds
             // SimHubWPF.exe. The two can come from different probes.
@@ -172,7 +172,7 @@ namespace GalacticRacerVR.Core
                 // that still cannot be normalised skips this probe.
                 try { candidate = Path.GetFullPath(dir.Trim().Trim('"')); }
                 catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
-                if (host.FileExists(Path.Combine(candidate, "SimHubWPF.exe")))
+                if (host.FileExists(Path.Combine(candidate, Bundle.SimHubExe)))
                     f.SimHubDir = candidate;
             }
             f.SimHubInstalled = f.SimHubDir != null || host.DirExists(paths.SimHubData);
@@ -185,15 +185,15 @@ namespace GalacticRacerVR.Core
                 // simracingstudio.exe.
                 foreach (var (hive, wow) in new[] { (Hive.LocalMachine, false), (Hive.LocalMachine, true), (Hive.CurrentUser, false) })
                 {
-                    var dir = host.RegRead(hive, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Studio Simulateur de Course Inc. Sim Racing Studio", "InstallLocation", wow) as string;
+                    var dir = host.RegRead(hive, Bundle.SrsUninstallKey, "InstallLocation", wow) as string;
                     if (string.IsNullOrWhiteSpace(dir)) continue;
                     string ok;
                     try { ok = Path.GetFullPath(dir.Trim().Trim('"')); }
                     catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
-                    if (host.FileExists(Path.Combine(ok, "simracingstudio.exe")))
+                    if (host.FileExists(Path.Combine(ok, Bundle.SrsExe)))
                     {
                         f.SrsDir = ok;
-                        f.SrsVersion = (host.RegRead(hive, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Studio Simulateur de Course Inc. Sim Racing Studio", "DisplayVersion", wow) as string)?.Trim();
+                        f.SrsVersion = (host.RegRead(hive, Bundle.SrsUninstallKey, "DisplayVersion", wow) as string)?.Trim();
                         break;
                     }
                 }
@@ -208,12 +208,12 @@ namespace GalacticRacerVR.Core
                 f.NetCore8 = host.ListDirs(Path.Combine(paths.DotNetShared, "Microsoft.NETCore.App"), "8.*").Any();
             }
 
-            f.Game = host.Processes("SWGR-Win64-Shipping");
-            f.GameLink = host.Processes("YawVR GameLink");
-            f.Injectors = host.Processes("UEVRInjector");
-            f.VdStreamer = host.Processes("VirtualDesktop.Streamer");
-            f.SimHub = host.Processes("SimHubWPF");
-            f.Srs = host.Processes("simracingstudio");
+            f.Game = host.Processes(Bundle.GameExeStem);
+            f.GameLink = host.Processes(Bundle.GameLinkProcess);
+            f.Injectors = host.Processes(Bundle.InjectorProcess);
+            f.VdStreamer = host.Processes(Bundle.VdStreamerProcess);
+            f.SimHub = host.Processes(Bundle.SimHubProcess);
+            f.Srs = host.Processes(Bundle.SrsProcess);
             f.Bridges = host.Processes("VRGD-Telemetry-Bridge");
             f.OlderBridgesRunning = Bundle.OlderBridges.Where(n => host.Processes(n).Count > 0).ToList();
             f.LauncherElevatedAlone = host.SelfElevated() && !host.ShellElevated();

@@ -11,7 +11,7 @@ namespace GalacticRacerVR.Core
     // Standard is the default set.
     internal sealed class MotionPorts
     {
-        public const int DefaultSrs = 33001;
+        public const int DefaultSrs = Bundle.SrsApiPort;
         public const int DefaultLinkSimHub = 20779;
         public const int DefaultSimHub = 20777;
         public const int DefaultSimHubExternal = 20778;
@@ -29,17 +29,17 @@ namespace GalacticRacerVR.Core
         /// </summary>
         public static MotionPorts Standard { get { return new MotionPorts(); } }
 
-        public int SimRacingStudio { get; set; } = 33001;
-        public int LinkSimHub { get; set; } = 20779;
-        public int SimHub { get; set; } = 20777;
-        public int SimHubExternal { get; set; } = 20778;
-        public int SimTools { get; set; } = 4123;
+        public int SimRacingStudio { get; set; } = DefaultSrs;
+        public int LinkSimHub { get; set; } = DefaultLinkSimHub;
+        public int SimHub { get; set; } = DefaultSimHub;
+        public int SimHubExternal { get; set; } = DefaultSimHubExternal;
+        public int SimTools { get; set; } = DefaultSimTools;
 
         /// <summary>
         /// These are the defaults of the three game-side ports. The refusal text in Refusal names
         /// them literally and must change with them.
         /// </summary>
-        public static readonly int[] LinkNever = { 20777, 20778, 4123 };
+        public static readonly int[] LinkNever = { DefaultSimHub, DefaultSimHubExternal, DefaultSimTools };
 
         // One row per port, with its settings.cfg key where such a key exists.
         internal sealed class Field
@@ -135,8 +135,8 @@ namespace GalacticRacerVR.Core
             // Bad or missing ports give only the base arguments, so the bridge falls back to its
             // defaults. Only ports that differ from the default are added, e.g. srs 33002 adds "
             // --srs-port 33002".
-            if (p == null || p.Refusal() != null) return "--no-auto --dirt off --exit-after-game";
-            return "--no-auto --dirt off --exit-after-game"
+            if (p == null || p.Refusal() != null) return Bundle.BridgeArgs;
+            return Bundle.BridgeArgs
                  + (p.SimRacingStudio != DefaultSrs ? " --srs-port " + Num(p.SimRacingStudio) : "")
                  + (p.LinkSimHub != DefaultLinkSimHub ? " --out 127.0.0.1:" + Num(p.LinkSimHub) : "");
         }

@@ -36,13 +36,13 @@ sealed class Paths
             LocalAppData = Path.GetFullPath(localAppdata),
             ProgramFiles = host.Env("ProgramFiles") ?? host.Env("ProgramW6432"),
         };
-        p.Profile          = Path.Combine(p.AppData, "UnrealVRMod", "SWGR-Win64-Shipping");
+        p.Profile          = Path.Combine(p.AppData, "UnrealVRMod", Bundle.GameExeStem);
         p.GlobalUevrPlugins = Path.Combine(p.AppData, "UnrealVRMod", "UEVR", "plugins");
         p.GameLinkData     = Path.Combine(p.AppData, "YawVR_GameLink");
         p.SettingsDat      = Path.Combine(p.GameLinkData, "settings.dat");
         p.GameLinkProfiles = Path.Combine(p.GameLinkData, "Profiles");
         p.OxrmcDir         = Path.Combine(p.LocalAppData, "OpenXR-MotionCompensation");
-        p.OxrmcGameIni     = Path.Combine(p.OxrmcDir, "UEVR_SWGR-Win64-Shipping.ini");
+        p.OxrmcGameIni     = Path.Combine(p.OxrmcDir, Bundle.OxrmcGameIniName);
         p.OxrmcGlobalIni   = Path.Combine(p.OxrmcDir, "OpenXR-MotionCompensation.ini");
         p.EngineIni        = Path.Combine(p.LocalAppData, "StarWarsGalacticRacer", "Saved", "Config", "Windows", "Engine.ini");
         p.GameUserSettings = Path.Combine(p.LocalAppData, "StarWarsGalacticRacer", "Saved", "Config", "Windows", "GameUserSettings.ini");
@@ -63,7 +63,7 @@ sealed class Paths
             Path.GetFullPath(host.Env("TMP") ?? host.Env("TEMP") ?? host.Env("USERPROFILE") ??
                              host.Env("SystemRoot") ?? Path.Combine(p.LocalAppData, "Temp")),
             "EVROVO", "GalacticRacer");
-        p.InstalledExe     = Path.Combine(p.Install, "Galactic Racer VR Motion.exe");
+        p.InstalledExe     = Path.Combine(p.Install, Bundle.ExeName);
         p.StateFile        = Path.Combine(p.Install, "state.json");
         p.License          = Path.Combine(p.Install, "EVROVO-EULA.txt");
         p.Downloads        = Path.Combine(p.Install, "downloads");
@@ -87,20 +87,18 @@ sealed class Paths
     public string DesktopLink     => Path.Combine(Desktop,    "Galactic Racer VR Motion.lnk");
     public string StartMenuLink   => Path.Combine(StartMenu,  "Galactic Racer VR Motion.lnk");
     public string StartMenuUninstallLink => Path.Combine(StartMenu, "Galactic Racer VR Motion - Uninstall.lnk");
-    public string SimHubDef       => Path.Combine(Profile, "simhub", "GalacticRacer.simdef");
+    public string SimHubDef       => Path.Combine(Profile, "simhub", Bundle.SimHubDefFile);
     public string SimHubLink      => Path.Combine(SimHubRegistrations, "84171ddf-ddac-4be5-9da9-5a7ffbd77b40.simlink");
     public string Bridge          => Path.Combine(Install, "bridge");
     /// <summary>
-    /// GetFileName reduces the literal to "EVROVO-Telemetry-Bridge.exe". So this is
-    /// Install\bridge\EVROVO-Telemetry-Bridge.exe, the same path TargetFor gives the payload file
-    /// "bridge/EVROVO-Telemetry-Bridge.exe".
+    /// The same path TargetFor gives the payload file BridgeExeRel.
     /// </summary>
-    public string BridgeExe       => Path.Combine(Bridge, Path.GetFileName("bridge/EVROVO-Telemetry-Bridge.exe"));
+    public string BridgeExe       => Path.Combine(Bridge, Path.GetFileName(Bundle.BridgeExeRel));
 
     // Which payload/ files the installer puts where.
-    public static bool IsOxrmcForm(string rel) => rel is "oxrmc/own-tracker/UEVR_SWGR-Win64-Shipping.ini"
-                                                      or "oxrmc/srs-sensor/UEVR_SWGR-Win64-Shipping.ini"
-                                                      or "oxrmc/off/UEVR_SWGR-Win64-Shipping.ini";
+    public static bool IsOxrmcForm(string rel) => rel is Bundle.OxrmcOwnTrackerRel
+                                                      or Bundle.OxrmcSrsSensorRel
+                                                      or Bundle.OxrmcOffRel;
 
     /// <summary>
     /// Maps a payload-relative path to its install target, or null when the installer does not copy

@@ -32,7 +32,7 @@ internal static class SimHubLink
     /// Every .simlink file in a folder whose name is the plugin's identifier, sorted ignoring case.
     public static List<string> EntriesFor(IHost host, string registrationsDir)
     {
-        var id = Guid.Parse("84171ddf-ddac-4be5-9da9-5a7ffbd77b40");
+        var id = Guid.Parse(Bundle.SimHubGameId);
         // Names are matched by parsing them as Guids, so differences in case or in the Guid's
         // written form still match. Only this folder is searched, not its subfolders.
         return host.ListFiles(registrationsDir, "*.simlink", false)
@@ -61,7 +61,7 @@ internal static class SimHubLink
             // Searched recursively; the identifier may appear anywhere in a definition's text, in
             // any case.
             foreach (string f in host.ListFiles(ext, "*.simdef", true))
-                if (IniRead.Text(host.ReadAllBytes(f)).IndexOf("84171ddf-ddac-4be5-9da9-5a7ffbd77b40", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                if (IniRead.Text(host.ReadAllBytes(f)).IndexOf(Bundle.SimHubGameId, StringComparison.OrdinalIgnoreCase) >= 0) return true;
             return false;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }

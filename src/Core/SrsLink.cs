@@ -69,8 +69,8 @@ internal sealed class SrsLink : IDisposable
             // count toward EasedToRest.
             if (line.EndsWith(" found.", StringComparison.Ordinal)) { session = true; sessionPackets = false; }
             // Closing records whether that session ever had packets and ends it.
-            if (line == "STAR WARS Galactic Racer closed.") { sawClosed = true; closedAfterPackets = sessionPackets; session = false; }
-            if (line == "Waiting for a game...") session = false;
+            if (line == Bundle.BridgeGameClosedLine) { sawClosed = true; closedAfterPackets = sessionPackets; session = false; }
+            if (line == Bundle.BridgeWaitingLine) session = false;
         }
         log.Write($"Sim Racing Studio link: {line}");
     }
@@ -91,7 +91,7 @@ internal sealed class SrsLink : IDisposable
     /// <summary>
     /// The link is waiting for a game, or has seen none this run.
     /// </summary>
-    public bool Idle { get { lock (gate) return lastEvent == "Waiting for a game..." || (!session && !sawClosed); } }
+    public bool Idle { get { lock (gate) return lastEvent == Bundle.BridgeWaitingLine || (!session && !sawClosed); } }
 
     /// <summary>
     /// The link ended after saying the game had closed, following a session
@@ -119,7 +119,7 @@ internal sealed class SrsLink : IDisposable
     }
 
     public static List<ProcInfo> OursRunning(IHost host, Paths paths) =>
-        host.Processes("EVROVO-Telemetry-Bridge").Where(p => IsOurs(paths, host.ProcessImagePath(p.Pid))).ToList();
+        host.Processes(Bundle.BridgeProcess).Where(p => IsOurs(paths, host.ProcessImagePath(p.Pid))).ToList();
 
     /// <summary>
     /// End this package's link when it runs with no game running: each one is
@@ -132,7 +132,7 @@ internal sealed class SrsLink : IDisposable
         if (ours.Count == 0) return;
         // With the game running, an idle-looking link may be about to get a session, so it is left
         // alone.
-        if (host.Processes("SWGR-Win64-Shipping").Count > 0)
+        if (host.Processes(Bundle.GameExeStem).Count > 0)
         {
             log.Write("this package's Sim Racing Studio link is running while the game runs; left as it is");
             return;

@@ -193,9 +193,9 @@ internal sealed class State
     public static string FormRel(string form) => form switch
     {
         FormGameLink => "oxrmc/UEVR_SWGR-Win64-Shipping.ini",
-        FormOldSrs => "oxrmc/srs-sensor/UEVR_SWGR-Win64-Shipping.ini",
-        FormOldOff => "oxrmc/off/UEVR_SWGR-Win64-Shipping.ini",
-        _ => "oxrmc/own-tracker/UEVR_SWGR-Win64-Shipping.ini"
+        FormOldSrs => Bundle.OxrmcSrsSensorRel,
+        FormOldOff => Bundle.OxrmcOffRel,
+        _ => Bundle.OxrmcOwnTrackerRel
     };
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
+using GalacticRacerVR.Core;
 
 namespace GalacticRacerVR.Host;
 
@@ -54,7 +55,7 @@ sealed class SandboxHost : HostBase, IHost
                 Elevated = p["elevatedUnknown"]?.GetValue<bool>() != true ? p["elevated"]?.GetValue<bool>() == true : null,
                 Start = p["startsAfterSeconds"]?.GetValue<double>() ?? 0,
                 End = p["exitAfterSeconds"]?.GetValue<double>(),
-                IsGame = Str(p, "name") == "SWGR-Win64-Shipping", StartedAgo = p["startedSecondsAgo"]?.GetValue<double>() ?? 0,
+                IsGame = Str(p, "name") == Bundle.GameExeStem, StartedAgo = p["startedSecondsAgo"]?.GetValue<double>() ?? 0,
                 WindowAfter = p["windowAfterSeconds"]?.GetValue<double>() ?? 0,
                 NoWindow = p["noWindow"]?.GetValue<bool>() == true,
                 VisibleFromQuery = p["visibleFromQuery"]?.GetValue<int>() ?? 1,
@@ -201,7 +202,7 @@ sealed class SandboxHost : HostBase, IHost
                 Pid = nextPid++, Name = name, Start = virtualSeconds + delay,
                 End = runs is null ? null : virtualSeconds + delay + runs.Value,
                 Elevated = p["elevatedUnknown"]?.GetValue<bool>() != true ? p["elevated"]?.GetValue<bool>() == true : null,
-                IsGame = name == "SWGR-Win64-Shipping",
+                IsGame = name == Bundle.GameExeStem,
                 WindowAfter = p["windowAfterSeconds"]?.GetValue<double>() ?? 0,
                 NoWindow = p["noWindow"]?.GetValue<bool>() == true,
                 NeverInjectable = p["notInjectable"]?.GetValue<bool>() == true,
@@ -221,7 +222,7 @@ sealed class SandboxHost : HostBase, IHost
         Record(new JsonObject { ["action"] = "start", ["exe"] = exe, ["args"] = args, ["workDir"] = workDir, ["env"] = env, ["pid"] = pid, ["minimized"] = minimized });
         // Only the injector takes simulate.injector. Other children have no End, so they exit only
         // when killed or closed.
-        var inj = shortName.Equals("UEVRInjector", StringComparison.OrdinalIgnoreCase) ? cfg["simulate"]?["injector"] as JsonObject : null;
+        var inj = shortName.Equals(Bundle.InjectorProcess, StringComparison.OrdinalIgnoreCase) ? cfg["simulate"]?["injector"] as JsonObject : null;
         var exitAfter = inj?["exitAfterSeconds"]?.GetValue<double>();
         var sim = new SimProc
         {
@@ -292,7 +293,7 @@ sealed class SandboxHost : HostBase, IHost
             // recently started one at that. A game that starts later is never picked up.
             var game = noSession ? null : Alive().Where(p => p.IsGame).OrderByDescending(p => p.Start).FirstOrDefault();
             if (game is null)
-                At(0.1, "Waiting for a game...");
+                At(0.1, Bundle.BridgeWaitingLine);
             else
             {
                 hp.Game = game; hp.NextStatusAt = t0 + 1;
@@ -306,7 +307,7 @@ sealed class SandboxHost : HostBase, IHost
                     At(gameEnd + 1, hp.GameName + " closed.");
                     if (exitWithGame)
                     {
-                        At(gameEnd + 2.5, "The game has closed, so the bridge closes too (--exit-after-game).");
+                        At(gameEnd + 2.5, Bundle.BridgeExitLine);
                         // The end is set a tenth of a second after the 2.5-second line, so that
                         // line is still delivered; a line at or after End never is. Example:
                         // bridge started at 10, game ends at 30, so gameEnd is 20, "closed" comes
@@ -314,7 +315,7 @@ sealed class SandboxHost : HostBase, IHost
                         sim.End = t0 + gameEnd + 2.6;
                         sim.ExitCode = 0;
                     }
-                    else At(gameEnd + 1.1, "Waiting for a game...");
+                    else At(gameEnd + 1.1, Bundle.BridgeWaitingLine);
                 }
             }
         }
@@ -389,7 +390,7 @@ sealed class SandboxHost : HostBase, IHost
         if (!Alive().Any(p => p.Pid == pid)) return InjectResult.Fail("open the game", 5);
         // The library name must match exactly, case included.
         if (Str(Attach, "failLibrary") == name) return InjectResult.Fail("load " + name, Attach?["error"]?.GetValue<int>() ?? 1);
-        if (name.Equals("UEVRBackend.dll", StringComparison.OrdinalIgnoreCase) && Attach?["mappings"] is JsonArray am)
+        if (name.Equals(Bundle.UevrBackendDll, StringComparison.OrdinalIgnoreCase) && Attach?["mappings"] is JsonArray am)
             foreach (var m in am)
             {
                 var from = virtualSeconds + (m["afterSeconds"]?.GetValue<double>() ?? 0);
@@ -617,7 +618,7 @@ sealed class SandboxHost : HostBase, IHost
             var b = new byte[533];
             var path = Encoding.Unicode.GetBytes((Str(u, "path") ?? "").Replace("{root}", root));
             Array.Copy(path, b, Math.Min(path.Length, 518));
-            Array.Copy(BitConverter.GetBytes(u["pid"]?.GetValue<int>() ?? 0), 0, b, 520, 4);
+            Array.Copy(BitConverter.GetBytes(u["pid"]?.GetValue<int>() ?? 0), 0, b, Bundle.UevrMappingPidAt, 4);
             return b;
         }
         if (Str(m, "base64") is { } b64) return Convert.FromBase64String(b64);
