@@ -9,7 +9,7 @@ namespace GalacticRacerVR.Core;
 /// <summary>
 /// One run of the program. The constructor resolves the paths, loads the payload and opens the
 /// log; Decide picks the job for this start; RunHeadless carries it out without a window,
-/// printing the contract's tokens and writing the log.
+/// printing one token a line and writing the log.
 /// </summary>
 internal sealed class App
 {
@@ -89,9 +89,9 @@ internal sealed class App
             + ". " + outcome.Advice(j.Header.BackupDir, j.FilePath));
     }
 
-    //~ Undoing must not yank a game file out from under a running copy of the program - the same
-    //~ rule placing and repairing already follow. Only the steps that reach GameLink's data, the
-    //~ game's plugins or GameLink's own folder are held back.
+    // Undoing must not yank a game file out from under a running copy of the program - the same
+    // rule placing and repairing already follow. Only the steps that reach GameLink's data, the
+    // game's plugins or GameLink's own folder are held back.
     private bool TouchesGameLink(string path, Facts f)
     {
         // The separator is added after trimming so "C:\Games" does not match "C:\GamesOld", and a
@@ -226,7 +226,7 @@ internal sealed class App
         Log.Write($"exit code {code}");
         // Lines are still written to the in-memory log during a dry-run, but they are never
         // flushed to disk.
-        if (!Opt.DryRun) Log.Flush(Paths, mode); // dry-run never writes (contract)
+        if (!Opt.DryRun) Log.Flush(Paths, mode); // dry-run never writes
         return code;
     }
 
@@ -359,7 +359,7 @@ internal sealed class App
                 print("MESSAGE: " + sel.Message);
                 if (sel.Code != 0) return sel.Code;
             }
-            // --dry-run runs nothing (contract rule 1): it reports what this start would do instead.
+            // --dry-run runs nothing: it reports what this start would do instead.
             if (Opt.DryRun)
             {
                 // The dry-run reports the --motion program when one was given, otherwise the saved
@@ -394,7 +394,7 @@ internal sealed class App
         {
             var eula = Payload.Get("EVROVO-EULA.txt");
             var eulaHash = eula == null ? "(missing)" : Hash.Sha256(eula.Bytes());
-            // --dry-run never records anything (contract rule 1) - what is SHOWN must match: the
+            // --dry-run never records anything - what is SHOWN must match: the
             // text and its hash, exactly what a window user would get if they went on.
             print("LICENSE: EVROVO Studios License Agreement v1.0 (effective October 9, 2026), sha256 " + eulaHash + (Opt.DryRun ? " - shown before the install (not recorded by --dry-run)" : (Opt.Yes ? " - accepted (--yes)" : " - acceptance needed")));
             // Acceptance is recorded only on a real run with --yes and the agreement present in
@@ -405,7 +405,7 @@ internal sealed class App
 
         if (Opt.DryRun)
         {
-            // a comparison aid only (contract): the whole plan as one line
+            // a comparison aid only: the whole plan as one line
             print("PLANJSON: " + JsonSerializer.Serialize(PlanJson(plan)));
             // A dry-run returns before the BLOCKER lines; its blockers appear only in PLANJSON.
             return plan.Blocked ? 2 : 0;
@@ -461,7 +461,7 @@ internal sealed class App
 }
 
 /// <summary>
-/// Headless UI adapter: prints the contract's tokens, answers Yes only with --yes, and answers
+/// Headless UI adapter: prints one token a line, answers Yes only with --yes, and answers
 /// 'CHOOSE-FILE:' like a dismissed dialog (no file).
 /// </summary>
 internal sealed class HeadlessUi : IUi

@@ -249,10 +249,10 @@ internal sealed class Player(IHost host, Paths paths, Payload payload, Log log, 
         var shipped = payload.Get(State.FormRel(want));
         if (shipped == null || (want == now && host.FileExists(paths.OxrmcGameIni))) return;
         // The person's changes to the form that goes out are kept, to come back with it.
-        var out_ = payload.Get(State.FormRel(now));
+        var outgoing = payload.Get(State.FormRel(now));
         if (host.FileExists(paths.OxrmcGameIni) && want != now)
         {
-            if (Hash.Sha256File(host, paths.OxrmcGameIni) != out_?.Sha256) Put(KeptForm(paths, now), host.ReadAllBytes(paths.OxrmcGameIni));
+            if (Hash.Sha256File(host, paths.OxrmcGameIni) != outgoing?.Sha256) Put(KeptForm(paths, now), host.ReadAllBytes(paths.OxrmcGameIni));
             else if (host.FileExists(KeptForm(paths, now))) host.DeleteFile(KeptForm(paths, now));
         }
         var kept = KeptForm(paths, want);

@@ -542,7 +542,7 @@ sealed class SandboxHost : HostBase, IHost
 
     protected override void AfterAppend(string path)
     {
-        if (!Path.GetFileName(path).Equals("pending.jsonl", StringComparison.OrdinalIgnoreCase)) return;
+        if (!Path.GetFileName(path).Equals(TxJournal.FileName, StringComparison.OrdinalIgnoreCase)) return;
         journalAppends++;
         // The count covers the whole run. The stop comes exactly at the nth append; 0 or a missing
         // value never stops.
@@ -551,7 +551,7 @@ sealed class SandboxHost : HostBase, IHost
     }
     protected override void BeforeDelete(string path)
     {
-        if (Path.GetFileName(path).Equals("pending.jsonl", StringComparison.OrdinalIgnoreCase)
+        if (Path.GetFileName(path).Equals(TxJournal.FileName, StringComparison.OrdinalIgnoreCase)
             && cfg["simulate"]?["stopBeforeCommit"]?.GetValue<bool>() == true) Stop("before commit");
         var del = cfg["simulate"]?["stopBeforeDeleteOf"] is JsonValue dv && dv.TryGetValue<string>(out var dfile) ? dfile : null;
         if (del is not null && Path.GetFileName(path).Equals(del, StringComparison.OrdinalIgnoreCase)) Stop("before deleting " + del);

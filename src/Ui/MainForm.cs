@@ -1417,25 +1417,25 @@ internal sealed class MainForm : Form, IUi
         Add(logBox, 60);
         // These are local copies, because the next Page sets the fields to null while this page's
         // fit may still run.
-        var bar2 = bar;
-        var status2 = statusLabel;
+        var pageBar = bar;
+        var pageStatus = statusLabel;
         Fit(() =>
         {
-            bar2.Height = S(18);
+            pageBar.Height = S(18);
             gap.Height = S(6);
             // The status line grows with its text up to what the page leaves over, then scrolls.
-            int headRoom = body.ClientSize.Height - body.Padding.Vertical - (pageTitle?.Height ?? 0) - bar2.Height - gap.Height - S(64);
+            int headRoom = body.ClientSize.Height - body.Padding.Vertical - (pageTitle?.Height ?? 0) - pageBar.Height - gap.Height - S(64);
             // The status line can always grow to at least two lines.
-            int cap = Math.Max(status2.Font.Height * 2, headRoom);
-            status2.Width = AvailableWidth(status2);
+            int cap = Math.Max(pageStatus.Font.Height * 2, headRoom);
+            pageStatus.Width = AvailableWidth(pageStatus);
             int contentH = wanted();
-            if (status2.ScrollBars == ScrollBars.None && contentH > cap) { status2.ScrollBars = ScrollBars.Vertical; contentH = wanted(); }
-            else if (status2.ScrollBars != ScrollBars.None && contentH <= cap) { status2.ScrollBars = ScrollBars.None; contentH = wanted(); if (contentH > cap) { status2.ScrollBars = ScrollBars.Vertical; contentH = wanted(); } }
-            status2.Height = Math.Min(cap, contentH) + S(4);
+            if (pageStatus.ScrollBars == ScrollBars.None && contentH > cap) { pageStatus.ScrollBars = ScrollBars.Vertical; contentH = wanted(); }
+            else if (pageStatus.ScrollBars != ScrollBars.None && contentH <= cap) { pageStatus.ScrollBars = ScrollBars.None; contentH = wanted(); if (contentH > cap) { pageStatus.ScrollBars = ScrollBars.Vertical; contentH = wanted(); } }
+            pageStatus.Height = Math.Min(cap, contentH) + S(4);
 
-            int wanted() => status2.IsHandleCreated && status2.TextLength > 0
-                ? (status2.GetLineFromCharIndex(status2.TextLength - 1) + 1) * status2.Font.Height + S(4)
-                : TextHeight(status2.Text, status2.Font, AvailableWidth(status2) - S(8)) + S(4);
+            int wanted() => pageStatus.IsHandleCreated && pageStatus.TextLength > 0
+                ? (pageStatus.GetLineFromCharIndex(pageStatus.TextLength - 1) + 1) * pageStatus.Font.Height + S(4)
+                : TextHeight(pageStatus.Text, pageStatus.Font, AvailableWidth(pageStatus) - S(8)) + S(4);
         });
         // Cancel only raises the flag; the running job decides when to stop.
         Buttons(("Cancel", () => cancelled = true));
