@@ -125,7 +125,7 @@ sealed class Payload
                                                     or "uevr-profile/data/swgr-cockpit-options.json"
                                                     or "oxrmc/UEVR_SWGR-Win64-Shipping.ini"
                                                     or "uevr-profile/config.txt"
-                                                    or "bridge/galactic-racer-srs-tuning.cfg"
+                                                    or Bundle.BridgeTuningRel
                                                     || rel.StartsWith("gamelink/Profiles/", StringComparison.Ordinal);
 
     // Everything but engine/ and simhub/ files and the three OXRMC forms.
