@@ -277,7 +277,7 @@ internal sealed class Uninstaller
 		{
 			log.Write("could not mark the record 'uninstall under way': " + ex.Message);
 		}
-		Step("Sim Racing Studio's link", delegate
+		Step("Sim Racing Studio's link", () =>
 		{
 			SrsLink.EndIdleOurs(host, paths, log);
 		});
@@ -294,7 +294,7 @@ internal sealed class Uninstaller
 			// The payload belongs in GameLink's plugin folder, but no such folder can be found any
 			// more.
 			bool programGone = target == null && r.Payload.StartsWith("gamelink/Gameplugins/", StringComparison.Ordinal);
-			Step(r.Target, delegate
+			Step(r.Target, () =>
 			{
 				// A SimHub entry changed since the install, or whose SimHub folder is gone, is
 				// handled inside LeaveSimHubLink and skips the normal handling.
@@ -352,7 +352,7 @@ internal sealed class Uninstaller
 		}
 		foreach (State.ParkRecord p in st.Parked)
 		{
-			Step(p.Original, delegate
+			Step(p.Original, () =>
 			{
 				if (!host.FileExists(p.Stored))
 				{
@@ -382,7 +382,7 @@ internal sealed class Uninstaller
 		}
 		if (st.SettingsKeys.Count > 0)
 		{
-			Step("GameLink settings", delegate
+			Step("GameLink settings", () =>
 			{
 				if (!host.FileExists(paths.SettingsDat))
 				{
@@ -437,7 +437,7 @@ internal sealed class Uninstaller
 				}
 			});
 		}
-		Step("Engine.ini", delegate
+		Step("Engine.ini", () =>
 		{
 			string tmp = paths.EngineIni + ".vrgd-tmp";
 			// Taken before any write. The temp file counts too, so a read-only mark left on it
@@ -531,11 +531,11 @@ internal sealed class Uninstaller
 				}
 			}
 		});
-		Step("plugin cache", delegate
+		Step("plugin cache", () =>
 		{
 			host.DeleteDirTree(paths.PluginCache);
 		});
-		Step("plugin cache (temp)", delegate
+		Step("plugin cache (temp)", () =>
 		{
 			host.DeleteDirTree(paths.PluginCacheTemp);
 			// The parent is removed only if it is empty, and not when it is known to have existed
@@ -547,7 +547,7 @@ internal sealed class Uninstaller
 		});
 		if (st.UserConfigDir != null)
 		{
-			Step("UEVR settings", delegate
+			Step("UEVR settings", () =>
 			{
 				// A folder the install made goes whole. In an existing one, each file is moved to
 				// the backup instead of deleted.
@@ -564,11 +564,11 @@ internal sealed class Uninstaller
 				}
 			});
 		}
-		Step("UEVR copy", delegate
+		Step("UEVR copy", () =>
 		{
 			host.DeleteDirTree(Path.Combine(paths.Install, "uevr"));
 		});
-		Step("downloads", delegate
+		Step("downloads", () =>
 		{
 			host.DeleteDirTree(paths.Downloads);
 		});
@@ -579,14 +579,14 @@ internal sealed class Uninstaller
 		{
 			return Unfinished(st, tail);
 		}
-		Step("this game's UEVR folder", delegate
+		Step("this game's UEVR folder", () =>
 		{
 			// Files left in place as there before the install are added to the snapshot first, so
 			// CleanProfile does not remove them as made after it.
 			NoteFoundBefore(profileBefore);
 			CleanProfile(profileBefore);
 		});
-		Step("SimHub's game list entry", delegate
+		Step("SimHub's game list entry", () =>
 		{
 			RemoveOrphanSimHubLink(st);
 		});
@@ -596,7 +596,7 @@ internal sealed class Uninstaller
 		}
 		foreach (var (place, saved, onlyOurs) in ShortcutPlaces(st))
 		{
-			Step(place, delegate
+			Step(place, () =>
 			{
 				Undo.Tidy(host, place);
 				bool exists = host.FileExists(place);
@@ -638,7 +638,7 @@ internal sealed class Uninstaller
 		// A running launcher cannot delete itself; its path is handed to the caller for deletion
 		// after exit.
 		bool runningLauncher = host.SelfExePath != null && SamePath(host.SelfExePath, paths.InstalledExe);
-		Step("launcher", delegate
+		Step("launcher", () =>
 		{
 			if (host.FileExists(paths.InstalledExe))
 			{
@@ -656,7 +656,7 @@ internal sealed class Uninstaller
 		// Longest paths first, so subfolders are removed before their parents.
 		foreach (string created in st.CreatedDirs.OrderByDescending(x => x.Length))
 		{
-			Step(created, delegate
+			Step(created, () =>
 			{
 				RemoveEmpty(created);
 			});
@@ -667,7 +667,7 @@ internal sealed class Uninstaller
 		// folder stays with its backups. UninstallRestored is not set then.
 		if (notes.Count > 0 || retry.Count > 0 || keptCopies)
 		{
-			Step("state", delegate
+			Step("state", () =>
 			{
 				Stash(paths.StateFile, gamePluginsDir, "install record");
 			});
