@@ -248,7 +248,7 @@ internal sealed class Uninstaller
 		{
 			profileBefore = ProfileBeforeFor(st);
 		}
-		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{
 			return new RunResult(2, "This game's UEVR folder could not be read (" + ex.Message.TrimEnd('.') + "). Close any program that is using it, then run Uninstall again. Nothing was changed.");
 		}
@@ -273,7 +273,7 @@ internal sealed class Uninstaller
 		{
 			WriteState(st);
 		}
-		catch (Exception ex) when (!(ex is GuardViolation))
+		catch (Exception ex) when (ex is not GuardViolation)
 		{
 			log.Write("could not mark the record 'uninstall under way': " + ex.Message);
 		}
@@ -685,7 +685,7 @@ internal sealed class Uninstaller
 		{
 			WriteState(st);
 		}
-		catch (Exception ex) when (!(ex is GuardViolation))
+		catch (Exception ex) when (ex is not GuardViolation)
 		{
 			log.Write("could not mark the record 'everything put back': " + ex.Message);
 		}
@@ -722,7 +722,7 @@ internal sealed class Uninstaller
 					host.MakeWritable(paths.InstalledExe);
 					host.DeleteFile(paths.InstalledExe);
 				}
-				catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+				catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 				{
 					log.Write("could not remove " + paths.InstalledExe + ": " + ex.Message);
 				}
@@ -791,7 +791,7 @@ internal sealed class Uninstaller
 				}
 				error = null;
 			}
-			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 			{
 				error = ex.Message.TrimEnd('.');
 				log.Write($"could not remove all of {paths.Install} (try {i}): {ex.Message}");
@@ -1092,7 +1092,7 @@ internal sealed class Uninstaller
 		{
 			WriteState(st);
 		}
-		catch (Exception ex) when (!(ex is GuardViolation))
+		catch (Exception ex) when (ex is not GuardViolation)
 		{
 			log.Write("could not mark the record unfinished: " + ex.Message);
 		}
@@ -1168,7 +1168,7 @@ internal sealed class Uninstaller
 		{
 			return Path.GetFullPath(a).Equals(Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
 		}
-		catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is PathTooLongException)
+		catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
 		{
 			return false;
 		}
@@ -1203,7 +1203,7 @@ internal sealed class Uninstaller
 		{
 			return Path.GetFullPath(target).Equals(Path.GetFullPath(paths.InstalledExe), StringComparison.OrdinalIgnoreCase);
 		}
-		catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is PathTooLongException)
+		catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
 		{
 			return false;
 		}
@@ -1285,7 +1285,7 @@ internal sealed class Uninstaller
 		{
 			host.MoveFile(tmp, paths.EngineIni);
 		}
-		catch (Exception ex) when (!(ex is GuardViolation))
+		catch (Exception ex) when (ex is not GuardViolation)
 		{
 			// The original's mark was cleared above, so it is put back before the failure goes on.
 			if (readOnly)
@@ -1294,7 +1294,7 @@ internal sealed class Uninstaller
 				{
 					host.MakeReadOnly(paths.EngineIni);
 				}
-				catch (Exception ex2) when (!(ex2 is GuardViolation))
+				catch (Exception ex2) when (ex2 is not GuardViolation)
 				{
 				}
 			}
@@ -1323,7 +1323,7 @@ internal sealed class Uninstaller
 			{
 				host.DeleteFile(tmp);
 			}
-			catch (Exception ex2) when (!(ex2 is GuardViolation))
+			catch (Exception ex2) when (ex2 is not GuardViolation)
 			{
 			}
 			throw;
