@@ -316,7 +316,7 @@ internal sealed class Player(IHost host, Paths paths, Payload payload, Log log, 
             ui.Tell($"The game's Engine.ini could not be read ({e.Message}), so the graphics settings were not written.");
             return;
         }
-        if (merged.AsSpan().SequenceEqual(before)) return;
+        if (merged.SequenceEqual(before)) return;
         if (existed)
         {
             var dir = Path.Combine(paths.Backups, "engine-ini");

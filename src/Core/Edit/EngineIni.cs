@@ -128,12 +128,12 @@ internal static class EngineIni
     /// <summary>Each section of the package's lines with its key lines, in file order.</summary>
     private static List<(string Section, List<(string Key, string Line)> Keys)> Sections(List<string> lines)
     {
-        var list = new List<(string, List<(string, string)>)>();
+        var list = new List<(string Section, List<(string Key, string Line)> Keys)>();
         foreach (var raw in lines)
         {
             var l = raw.Trim();
             if (IsSection(l, null)) list.Add((l.Substring(1, l.Length - 2).Trim(), new()));
-            else if (KeyOf(l) is { } key && list.Count > 0) list[^1].Item2.Add((key, l));
+            else if (KeyOf(l) is { } key && list.Count > 0) list[^1].Keys.Add((key, l));
         }
         return list;
     }
